@@ -59,7 +59,11 @@ public static class OAuthFlow
             throw new InvalidOperationException(p.Name + " sign-in is not available in this build.");
 
         (TcpListener listener, int port) = Listen(p.FixedPorts);
+#if NETFRAMEWORK
+        using var _ = new ListenerStop(listener);
+#else
         using var _ = listener;
+#endif
         // This exact string goes both into the authorization URL and into the code exchange, so it
         // is built once and reused.
         string redirect = $"http://{p.RedirectHost}:{port}/";

@@ -12,7 +12,7 @@ namespace BucketWatch.Core.Sources;
 /// Dropbox API v2 source. Read-only in this build (the scope request is
 /// files.metadata.read + files.content.read only).
 /// </summary>
-public sealed class DropboxSource : IObjectSource
+public sealed class DropboxSource : IObjectSource, IDisposable
 {
     public const string ApiRoot = "https://api.dropboxapi.com/2";
     public const string ContentRoot = "https://content.dropboxapi.com/2";

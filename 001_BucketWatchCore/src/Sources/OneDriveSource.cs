@@ -3,7 +3,7 @@ using BucketWatch.Core.OAuth;
 
 namespace BucketWatch.Core.Sources;
 
-public sealed class OneDriveSource : IObjectSource
+public sealed class OneDriveSource : IObjectSource, IDisposable
 {
     public const string GraphRoot = "https://graph.microsoft.com/v1.0";
 
@@ -268,9 +268,11 @@ internal sealed class OwnedStream : Stream
     public override long Position { get => _inner.Position; set => throw new NotSupportedException(); }
     public override void Flush() { }
     public override int Read(byte[] buffer, int offset, int count) => _inner.Read(buffer, offset, count);
+#if !NETFRAMEWORK
     public override int Read(Span<byte> buffer) => _inner.Read(buffer);
     public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) =>
         _inner.ReadAsync(buffer, ct);
+#endif
     public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
         _inner.ReadAsync(buffer, offset, count, ct);
     public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();

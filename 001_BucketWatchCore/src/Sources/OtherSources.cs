@@ -41,6 +41,7 @@ public interface IObjectSource
     /// <summary>
     /// False where the source is connected read-only and can neither delete nor move.
     /// </summary>
+#if !NETFRAMEWORK
     bool CanChange => true;
 
     /// <summary>
@@ -50,4 +51,5 @@ public interface IObjectSource
 
     /// <summary>Something worth repeating on the page — e.g. Drive files that were skipped.</summary>
     string? ListingNote => null;
+#endif
 }

@@ -139,7 +139,7 @@ public sealed class SftpSource : IObjectSource
     /// </summary>
     public static Task<(string? Fingerprint, string? Type, string? Error)> ProbeHostKeyAsync(
         string host, int port, CancellationToken ct) =>
-        Task.Run(() =>
+        Task.Run<(string? Fingerprint, string? Type, string? Error)>(() =>
         {
             string? fingerprint = null; string? type = null;
             // The credentials are dummies; trust is refused before authentication, so they are

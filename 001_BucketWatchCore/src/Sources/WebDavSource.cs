@@ -22,7 +22,7 @@ namespace BucketWatch.Core.Sources
     /// of it is handed out, and a folder that vanished mid-run is skipped rather than
     /// failing the whole run.
     /// </summary>
-    public sealed class WebDavSource : IObjectSource
+    public sealed class WebDavSource : IObjectSource, IDisposable
     {
         private static readonly XNamespace D = "DAV:";
 

@@ -1,0 +1,34 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BucketWatch.Core.Alerts;
+
+namespace BucketWatch.Core.Config;
+
+/// <summary>The settings file: the watches, the alert settings and the licence server's address.
+/// The engine reads it; the window's start writes it.</summary>
+public sealed class Settings
+{
+    public List<WatchConfig> Watches { get; set; } = [];
+    public AlertSettings Alerts { get; set; } = new();
+    public string LicenseServer { get; set; } = "https://www.vendor.example/license";
+
+    internal static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    /// <summary>The settings in the file, or the defaults when there is none yet.</summary>
+    public static Settings Load(string? path = null)
+    {
+        path ??= Paths.SettingsFile;
+        return File.Exists(path) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(path), Json) ?? new() : new();
+    }
+
+    public void Save(string? path = null)
+    {
+        path ??= Paths.SettingsFile;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        File.WriteAllText(path, JsonSerializer.Serialize(this, Json));
+    }
+}
