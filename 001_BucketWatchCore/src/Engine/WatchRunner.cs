@@ -159,7 +159,7 @@ public sealed class WatchRunner
         State.PollFailures++;
         State.LastPollUtc = now;
         var authProblem = ex is SourceAuthException;
-        State.LastError = Describe(ex) + (!authProblem && _w.Source is SourceKind.Local or SourceKind.AmazonS3 ? AccessHint(ex) : "");
+        State.LastError = Describe(ex) + (!authProblem && _w.Source is SourceKind.AzureBlob or SourceKind.AmazonS3 ? AccessHint(ex) : "");
         State.OutageStartUtc ??= State.LastSuccessUtc ?? now;
         var noun = SourceKinds.IsCloudDrive(_w.Source) ? "source" : "bucket";
         Log.Warning("Watch {Watch}: the {Noun} could not be read ({Error})", _w.Name, noun, State.LastError);
