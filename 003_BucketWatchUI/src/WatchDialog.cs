@@ -127,7 +127,7 @@ internal sealed class WatchDialog : Form
             {
                 SourceKind.GoogleDrive => "Google Drive (not available)",
                 SourceKind.Sftp or SourceKind.WebDav
-                    or SourceKind.LocalFolder => SourceKinds.Label(kind) + " (beta)",
+                    or SourceKind.Dropbox => SourceKinds.Label(kind) + " (beta)",
                 _ => SourceKinds.Label(kind),
             });
         _startFrom.Items.AddRange(new object[]
@@ -380,7 +380,7 @@ internal sealed class WatchDialog : Form
         // back, as 15.
         _poll.Value = Math.Clamp(w.PollSeconds, 15, 86400);
         _subfolders.Checked = w.KeepSubfolders;
-        _startFrom.SelectedIndex = w.StartFrom == StartFrom.FromNow ? 0 : 1;
+        _startFrom.SelectedIndex = w.StartFrom == StartFrom.Now ? 0 : 1;
         // The index equals the enum value. The items in _after must stay in the order Leave,
         // Delete, Move; the literal index 2 used elsewhere means Move.
         _after.SelectedIndex = (int)w.AfterDownload;
@@ -420,7 +420,7 @@ internal sealed class WatchDialog : Form
     private void UpdateSourceUi()
     {
         _azurePanel.Visible = Kind == SourceKind.AzureBlob;
-        _s3Panel.Visible = Kind == SourceKind.S3Compatible;
+        _s3Panel.Visible = Kind == SourceKind.AmazonS3;
         _sftpPanel.Visible = Kind == SourceKind.Sftp;
         _davPanel.Visible = Kind == SourceKind.WebDav;
         _cloudPanel.Visible = SourceKinds.IsOAuth(Kind);
@@ -475,7 +475,7 @@ internal sealed class WatchDialog : Form
         _sftpKeyInfo.Text = "Connecting...";
         try
         {
-            var (fingerprint, algorithm, error) = await SftpSource.ProbeHostKeyAsync(_sftpHost.Text.Trim(), (int)_sftpPort.Value);
+            var (fingerprint, algorithm, error) = await SftpSource.ProbeHostKeyAsync(_sftpHost.Text.Trim(), (int)_sftpPort.Value, default);
             if (fingerprint is null) { _sftpKeyInfo.Text = "Could not reach the server: " + error; return; }
             // A warning appears only when a key was confirmed before and the new one differs. The
             // first check just asks.
@@ -516,7 +516,7 @@ internal sealed class WatchDialog : Form
                 provider,
                 http,
                 url => { _connectLink.Text = url; _connectLink.Visible = true; try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { } return Task.CompletedTask; },
-                TimeSpan.FromMinutes(5));
+                TimeSpan.FromMinutes(5), default);
             // Without a refresh token the sign-in could not be renewed later. The exception lands
             // in the general catch below and is shown as the reason.
             if (string.IsNullOrEmpty(tokens.RefreshToken))
@@ -590,7 +590,7 @@ internal sealed class WatchDialog : Form
     private string TypedSecret() => (Kind switch
     {
         SourceKind.AzureBlob => _sas.Text,
-        SourceKind.S3Compatible => _secretKey.Text,
+        SourceKind.AmazonS3 => _secretKey.Text,
         SourceKind.Sftp => _sftpSecret.Text,
         SourceKind.WebDav => _davPassword.Text,
         _ => "",
@@ -625,7 +625,7 @@ internal sealed class WatchDialog : Form
                 if (_sas.Text.Trim().Length == 0 && newSecret)
                 { Problem("Enter the SAS token."); return false; }
                 break;
-            case SourceKind.S3Compatible:
+            case SourceKind.AmazonS3:
                 if (_bucket.Text.Trim().Length == 0 || (_keyId.Text.Trim().Length == 0 && newSecret))
                 { Problem("Enter the bucket name and the access key id."); return false; }
                 if (_secretKey.Text.Trim().Length == 0 && newSecret)
@@ -685,9 +685,9 @@ internal sealed class WatchDialog : Form
         _w.TargetFolder = _target.Text.Trim();
         _w.PollSeconds = (int)_poll.Value;
         _w.KeepSubfolders = _subfolders.Checked;
-        _w.StartFrom = _startFrom.SelectedIndex == 0 ? StartFrom.FromNow : StartFrom.EverythingAlready;
+        _w.StartFrom = _startFrom.SelectedIndex == 0 ? StartFrom.Now : StartFrom.EverythingAlready;
         // OAuth sources always save LeaveAlone, whatever the combo shows.
-        _w.AfterDownload = SourceKinds.IsOAuth(kind) ? SourceAction.LeaveAlone : (SourceAction)_after.SelectedIndex;
+        _w.AfterDownload = SourceKinds.IsOAuth(kind) ? SourceAction.Leave : (SourceAction)_after.SelectedIndex;
         _w.MoveToPrefix = _movePrefix.Text.Trim();
 
         _w.Process.Enabled = _procOn.Checked && _procOn.Enabled;
@@ -706,7 +706,7 @@ internal sealed class WatchDialog : Form
         // stored without it.
         Secret = typed.Length > 0 ? kind == SourceKind.AzureBlob ? typed.TrimStart('?') : typed : null;
         // Null keeps the saved key id. It is only set for S3.
-        AccessKeyId = kind == SourceKind.S3Compatible && _keyId.Text.Trim() is { Length: > 0 } id ? id : null;
+        AccessKeyId = kind == SourceKind.AmazonS3 && _keyId.Text.Trim() is { Length: > 0 } id ? id : null;
         // The passphrase is not trimmed, so leading or trailing spaces stay part of it.
         Passphrase = kind == SourceKind.Sftp && _sftpPassphrase.Text.Length > 0 ? _sftpPassphrase.Text : null;
         WebhookUrl = _webhook.Text.Trim() is { Length: > 0 } w ? w : null;

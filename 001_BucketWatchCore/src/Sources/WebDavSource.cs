@@ -135,6 +135,8 @@ namespace BucketWatch.Core.Sources
             if (resp.StatusCode != HttpStatusCode.MultiStatus && !resp.IsSuccessStatusCode)
                 throw new IOException($"The WebDAV server answered {(int)resp.StatusCode} {resp.ReasonPhrase} to the folder listing.");
 
+            // Mono's HttpContent refuses a quoted charset (apache sends charset="utf-8").
+            if (resp.Content.Headers.ContentType is { CharSet: { } cs }) resp.Content.Headers.ContentType.CharSet = cs.Trim('"');
             string xml = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             XDocument doc;
             try { doc = XDocument.Parse(xml); }
