@@ -671,7 +671,7 @@ internal sealed class WatchDialog : Form
                     " folder on this PC. Every downloaded file would be uploaded again and found again. Choose a folder outside it (for example C:\\Incoming).");
             return false;
         }
-        // OAuth sources are exempt because AfterDownload is forced to LeaveAlone for them below.
+        // OAuth sources are exempt because AfterDownload is forced to Leave for them below.
         if (_after.SelectedIndex == 2 && !SourceKinds.IsOAuth(kind) && _movePrefix.Text.Trim().Length == 0)
         { Problem("Enter the prefix the files are moved to (for example done/)."); return false; }
         if (_procOn.Checked && _procKind.SelectedIndex == 0 && _command.Text.Trim().Length == 0)
@@ -686,7 +686,7 @@ internal sealed class WatchDialog : Form
         _w.PollSeconds = (int)_poll.Value;
         _w.KeepSubfolders = _subfolders.Checked;
         _w.StartFrom = _startFrom.SelectedIndex == 0 ? StartFrom.Now : StartFrom.EverythingAlready;
-        // OAuth sources always save LeaveAlone, whatever the combo shows.
+        // OAuth sources always save Leave, whatever the combo shows.
         _w.AfterDownload = SourceKinds.IsOAuth(kind) ? SourceAction.Leave : (SourceAction)_after.SelectedIndex;
         _w.MoveToPrefix = _movePrefix.Text.Trim();
 

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
-"""Stand-in for the vendor's licence server, for tries and tests only.
+"""Stand-in for the vendor's license server, for tries and tests only.
 
-It grants no licences: every request (trial, activate, anything) is answered with
+It grants no licenses: every request (trial, activate, anything) is answered with
 HTTP 403 and {"error": "..."} saying so. Start it with
     python3 stubs/LicenseServer/license_server.py [PORT]      (default 8099, on 127.0.0.1)
 and point the settings file's "LicenseServer" at http://127.0.0.1:PORT/license .
@@ -10,7 +10,7 @@ import json
 import sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
 
-REFUSAL = json.dumps({"error": "this stand-in licence server grants no licences"}).encode()
+REFUSAL = json.dumps({"error": "this stand-in license server grants no licenses"}).encode()
 
 
 class Refuse(BaseHTTPRequestHandler):
@@ -30,5 +30,5 @@ class Refuse(BaseHTTPRequestHandler):
 if __name__ == "__main__":
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 8099
     server = HTTPServer(("127.0.0.1", port), Refuse)
-    print(f"licence server stand-in (refuses everything) on http://127.0.0.1:{port}/", flush=True)
+    print(f"license server stand-in (refuses everything) on http://127.0.0.1:{port}/", flush=True)
     server.serve_forever()

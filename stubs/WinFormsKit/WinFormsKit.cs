@@ -24,14 +24,15 @@ public static class ScreenFit
 /// <summary>Gives a form the system's colours.</summary>
 public static class ThemeManager
 {
-    /// <summary>Applies the system colours to the form and every control on it.</summary>
+    /// <summary>Applies the system colours to the form and every control on it; input boxes keep
+    /// their own, so a disabled one looks disabled.</summary>
     public static void Attach(Form form) => Apply(form);
 
     private static void Apply(Control c)
     {
-        var input = c is TextBoxBase or ComboBox or ListBox or UpDownBase;
-        c.BackColor = input ? SystemColors.Window : SystemColors.Control;
-        c.ForeColor = input ? SystemColors.WindowText : SystemColors.ControlText;
+        if (c is TextBoxBase or ComboBox or ListBox or UpDownBase) return;
+        c.BackColor = SystemColors.Control;
+        c.ForeColor = SystemColors.ControlText;
         foreach (Control child in c.Controls) Apply(child);
     }
 }

@@ -13,7 +13,8 @@ using Xunit;
 
 namespace BucketWatch.Core.Tests;
 
-/// <summary>E8-E11 and the status: the engine behind a licence gate the test hands in, against moto (BW_S3).</summary>
+/// <summary>E2, E8-E11 and the status: the engine run as the service runs it, behind a license gate the
+/// test hands in, against moto (BW_S3).</summary>
 public sealed class EngineTests : IDisposable
 {
     private static readonly string S3Url = Environment.GetEnvironmentVariable("BW_S3") ?? "http://127.0.0.1:5055";
@@ -36,18 +37,18 @@ public sealed class EngineTests : IDisposable
     {
         await _s3.PutBucketAsync(_bucket);
         await Put("a.csv", "one");
-        var w = Watch("plain");
-        var engine = Engine(new Gate());
-        await engine.RunPassAsync(default);
-        Assert.Equal("one", File.ReadAllText(Path.Combine(w.TargetFolder, "a.csv")));
+        var a = Path.Combine(Watch("plain").TargetFolder, "a.csv");
+        await using var engine = new EngineRun(_settings);
+        await engine.Until(() => File.Exists(a));
+        Assert.Equal("one", File.ReadAllText(a));
 
-        await engine.RunPassAsync(default); // unchanged: not taken again
+        var seen = DateTime.UtcNow;
+        await engine.Status(s => s.Watches[0].LastPollUtc > seen); // a further check: unchanged, not taken again
         await Put("a.csv", "two, longer");
-        await engine.RunPassAsync(default);
-        Assert.Equal("two, longer", File.ReadAllText(Path.Combine(w.TargetFolder, "a.csv")));
-        Assert.Equal(2, Activity().Count(l => l.Contains("\"Kind\":\"Downloaded\"")));
-        Assert.Equal(2, StatusFile.Read()!.Watches.Single().DownloadedSinceStart);
-        Assert.Equal([".", "a.csv"], Files(w.TargetFolder).Prepend("."));
+        await engine.Status(s => s.Watches[0].DownloadedSinceStart == 2);
+        Assert.Equal("two, longer", File.ReadAllText(a));
+        Assert.Equal(2, SourceKit.Activity().Count(l => l.Contains("\"Kind\":\"Downloaded\"")));
+        Assert.Equal(["a.csv"], SourceKit.Files(Path.GetDirectoryName(a)));
     }
 
     [Fact]
@@ -57,18 +58,18 @@ public sealed class EngineTests : IDisposable
         await Put("in/old.csv", "old");
         var keep = Watch("keep", w => { w.Prefix = "/in"; w.Pattern = "*.CSV; ?.hl7"; w.StartFrom = StartFrom.Now; });
         var flat = Watch("flat", w => { w.Prefix = "in/"; w.KeepSubfolders = false; });
-        var engine = Engine(new Gate());
-        await engine.RunPassAsync(default);
-        Assert.Empty(Files(keep.TargetFolder));
-        Assert.Equal(["old.csv"], Files(flat.TargetFolder));
+        await using var engine = new EngineRun(_settings);
+        await engine.Status(s => s.Watches.All(x => x.LastPollUtc != null));
+        Assert.Empty(SourceKit.Files(keep.TargetFolder));
+        Assert.Equal(["old.csv"], SourceKit.Files(flat.TargetFolder));
 
         foreach (var k in new[] { "in/sub/x.csv", "in/y.txt", "in/a.hl7", "in/ab.hl7", "out/z.csv" })
             await Put(k, k);
-        await engine.RunPassAsync(default);
-        Assert.Equal(["a.hl7", "sub/x.csv"], Files(keep.TargetFolder));
-        Assert.Equal(["a.hl7", "ab.hl7", "old.csv", "x.csv", "y.txt"], Files(flat.TargetFolder));
+        await engine.Until(() => SourceKit.Files(keep.TargetFolder).Count == 2 && SourceKit.Files(flat.TargetFolder).Count == 5);
+        Assert.Equal(["a.hl7", "sub/x.csv"], SourceKit.Files(keep.TargetFolder));
+        Assert.Equal(["a.hl7", "ab.hl7", "old.csv", "x.csv", "y.txt"], SourceKit.Files(flat.TargetFolder));
         Assert.Equal("in/sub/x.csv", File.ReadAllText(Path.Combine(keep.TargetFolder, "sub", "x.csv")));
-        Assert.Contains(Activity(), l => l.Contains("Watch started from now: 1 files"));
+        Assert.Contains(SourceKit.Activity(), l => l.Contains("Watch started from now: 1 files"));
     }
 
     [Fact]
@@ -79,12 +80,12 @@ public sealed class EngineTests : IDisposable
         await Put("m/sub/2.csv", "2");
         var del = Watch("del", w => { w.Prefix = "d/"; w.AfterDownload = SourceAction.Delete; });
         var mv = Watch("mv", w => { w.Prefix = "m/"; w.AfterDownload = SourceAction.MoveToPrefix; w.MoveToPrefix = "done"; });
-        await Engine(new Gate()).RunPassAsync(default);
+        await using (var engine = new EngineRun(_settings))
+            await engine.Until(() => SourceKit.Activity().Count(l => l.Contains("\"Kind\":\"SourceChanged\"")) == 2);
 
         Assert.Equal(["done/sub/2.csv"], (await _s3.ListObjectsV2Async(new() { BucketName = _bucket })).S3Objects.Select(o => o.Key));
-        Assert.Equal(["1.csv"], Files(del.TargetFolder));
-        Assert.Equal(["sub/2.csv"], Files(mv.TargetFolder));
-        Assert.Equal(2, Activity().Count(l => l.Contains("\"Kind\":\"SourceChanged\"")));
+        Assert.Equal(["1.csv"], SourceKit.Files(del.TargetFolder));
+        Assert.Equal(["sub/2.csv"], SourceKit.Files(mv.TargetFolder));
     }
 
     [Fact]
@@ -113,7 +114,8 @@ public sealed class EngineTests : IDisposable
         });
         foreach (var k in new[] { "pf/a.csv", "pf/b.csv", "pb/x.csv", "pb/y.csv" })
             await Put(k, k);
-        await Engine(new Gate()).RunPassAsync(default);
+        await using (var engine = new EngineRun(_settings))
+            await engine.Until(() => SourceKit.Activity().Count(l => l.Contains("\"Kind\":\"ProcessOk\"")) == 3);
 
         string a = Path.Combine(pf.TargetFolder, "a.csv"), b = Path.Combine(pf.TargetFolder, "b.csv");
         Assert.Equal([
@@ -121,7 +123,19 @@ public sealed class EngineTests : IDisposable
             $"{_dir}|b.csv|pf/b.csv|pf|{b}|{pf.TargetFolder}|b.csv of pf|"], File.ReadAllLines(perFile));
         var batch = Assert.Single(File.ReadAllLines(perBatch));
         Assert.EndsWith($"|2|{Path.Combine(pb.TargetFolder, "x.csv")}|{Path.Combine(pb.TargetFolder, "y.csv")}|", batch);
-        Assert.Equal(3, Activity().Count(l => l.Contains("\"Kind\":\"ProcessOk\"")));
+    }
+
+    [Fact]
+    public async Task Without_the_Pro_plan_a_notice_is_logged_instead_of_running_the_program()
+    {
+        await _s3.PutBucketAsync(_bucket);
+        await Put("n.csv", "n");
+        var ran = Path.Combine(_dir, "ran");
+        var w = Watch("free", w => { w.Process.Enabled = true; w.Process.Command = "/usr/bin/touch"; w.Process.Arguments = [ran]; });
+        await using (var engine = new EngineRun(_settings, new TestGate { Process = false }))
+            await engine.Until(() => SourceKit.Activity().Any(l => l.Contains("part of the Pro plan")));
+        Assert.Equal(["n.csv"], SourceKit.Files(w.TargetFolder));
+        Assert.False(File.Exists(ran));
     }
 
     [Fact]
@@ -146,15 +160,15 @@ public sealed class EngineTests : IDisposable
         var w = Watch("hook", w => { w.Process.Enabled = true; w.Process.Kind = ProcessKind.Webhook; w.Process.Mode = ProcessMode.PerBatch; });
         CredentialStore.Set(w.WebhookKey, $"http://127.0.0.1:{port}/hook/in");
         await Put("r.csv", "r");
-        await Engine(new Gate()).RunPassAsync(default);
+        await using var engine = new EngineRun(_settings);
+        await engine.Until(() => SourceKit.Activity().Any(l => l.Contains("\"Kind\":\"ProcessOk\"") && l.Contains("thanks")));
 
-        var (method, type, json) = await received.WaitAsync(TimeSpan.FromSeconds(10));
+        var (method, type, json) = await received;
         Assert.Equal("POST", method);
         Assert.StartsWith("application/json", type);
         Assert.Contains("\"watch\":\"hook\"", json);
         Assert.Contains("\"count\":1", json);
         Assert.Contains("\"key\":\"r.csv\"", json);
-        Assert.Contains(Activity(), l => l.Contains("\"Kind\":\"ProcessOk\"") && l.Contains("thanks"));
     }
 
     [Fact]
@@ -213,42 +227,51 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(raised.Key, alerts[2].Key);
         Assert.Contains("could not read the bucket", gap.Text);
         Assert.Equal([gap.Text], runner.ToStatus(null).RecentGaps);
-        Assert.Contains(Activity(), l => l.Contains("\"Kind\":\"Gap\""));
+        Assert.Contains(SourceKit.Activity(), l => l.Contains("\"Kind\":\"Gap\""));
     }
 
     [Fact]
-    public async Task Status_file_shows_the_licence_pause_build_problems_and_the_heartbeat()
+    public async Task Status_file_shows_the_license_pause_build_problems_and_the_heartbeat()
     {
         await _s3.PutBucketAsync(_bucket);
         await Put("s.csv", "s");
         var good = Watch("good", w => w.PollSeconds = 60);
-        var gate = new Gate { Run = false };
-        using var cts = new CancellationTokenSource();
-        var running = Engine(gate).RunAsync(cts.Token);
+        var gate = new TestGate { Run = false };
+        await using var engine = new EngineRun(_settings, gate);
 
-        var paused = await WaitForStatus(s => s.Watches.Count == 1);
+        var paused = await engine.Status(s => s.Watches.Count == 1);
         Assert.False(paused.LicenseOk);
-        Assert.Equal("No licence (test)", paused.LicenseText);
+        Assert.Equal("No license (test)", paused.LicenseText);
         Assert.Contains("paused", paused.Notice);
-        Assert.Equal("paused: no valid licence", paused.Watches[0].StateText);
-        Assert.True(StatusFile.IsServiceAlive(paused, DateTime.UtcNow));
-        Assert.False(StatusFile.IsServiceAlive(paused, DateTime.UtcNow.AddMinutes(5)));
+        Assert.Equal("paused: no valid license", paused.Watches[0].StateText);
         Assert.False(Directory.Exists(good.TargetFolder));
 
         // Licensed again, and a watch without its secrets added to the settings file.
         _settings.Watches.Add(new WatchConfig { Name = "broken", Source = SourceKind.AmazonS3, S3Bucket = _bucket, TargetFolder = _dir });
         _settings.Save();
         gate.Run = true;
-        var ok = await WaitForStatus(s => s.LicenseOk && s.Watches.Count == 2 && s.Watches.All(x => x.LastPollUtc != null || x.LastError != null));
+        var ok = await engine.Status(s => s.LicenseOk && s.Watches.Count == 2 && s.Watches.All(x => x.LastPollUtc != null || x.LastError != null));
         Assert.Null(ok.Notice);
         var (g, b) = (ok.Watches.Single(x => x.Name == "good"), ok.Watches.Single(x => x.Name == "broken"));
         Assert.Equal((WatchRunState.Watching, "", null), (g.State, g.StateText, g.LastError));
         Assert.Equal((WatchRunState.Error, "not started; tried again at the next check"), (b.State, b.StateText));
         Assert.Contains("No secret is saved", b.LastError);
         Assert.True(File.Exists(Path.Combine(good.TargetFolder, "s.csv")));
+    }
 
-        cts.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+    [Fact]
+    public async Task A_secret_saved_while_the_engine_runs_is_used_from_the_next_check()
+    {
+        var run = await SourceKit.DavFolder("a.txt");
+        var w = new WatchConfig { Name = "dav", Source = SourceKind.WebDav, WebDavUrl = SourceKit.Env("BW_DAV"), WebDavUser = SourceKit.Env("BW_DAV_USER"),
+            Prefix = run, PollSeconds = 1, TargetFolder = Path.Combine(_dir, "dav"), StartFrom = StartFrom.EverythingAlready };
+        _settings.Watches.Add(w);
+        CredentialStore.Set(w.SecretKey, "wrong");
+        await using var engine = new EngineRun(_settings);
+        Assert.Contains("401", (await engine.Status(s => s.Watches[0].LastError != null)).Watches[0].LastError);
+
+        CredentialStore.Set(w.SecretKey, SourceKit.Env("BW_DAV_PASSWORD"));
+        await engine.Until(() => File.Exists(Path.Combine(w.TargetFolder, "a.txt")));
     }
 
     [Fact]
@@ -291,33 +314,7 @@ public sealed class EngineTests : IDisposable
         return w;
     }
 
-    private WatchEngine Engine(Gate gate)
-    {
-        _settings.Save();
-        return new WatchEngine(gate, "9.9.9-test");
-    }
-
     private Task Put(string key, string body) => _s3.PutObjectAsync(new PutObjectRequest { BucketName = _bucket, Key = key, ContentBody = body });
-
-    private static string[] Activity() => File.ReadAllLines(Paths.ActivityFile);
-
-    private static List<string> Files(string dir) => !Directory.Exists(dir) ? [] :
-        Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f).Replace('\\', '/')).Order().ToList();
-
-    private static async Task<ServiceStatus> WaitForStatus(Func<ServiceStatus, bool> ok)
-    {
-        for (var i = 0; i < 150; i++, await Task.Delay(100))
-            if (StatusFile.Read() is { } s && ok(s)) return s;
-        throw new TimeoutException("The status never showed what was expected: " + File.ReadAllText(Paths.StatusFile));
-    }
-
-    private sealed class Gate : ILicenseGate
-    {
-        public bool Run { get; set; } = true;
-        public bool IsAllowedToRun => Run;
-        public string StatusText => Run ? "Licensed (test)" : "No licence (test)";
-        public bool ProcessAllowed(SourceKind kind) => true;
-    }
 
     private sealed class Sink(List<AlertMessage> alerts) : IAlertSink
     {

@@ -1,9 +1,6 @@
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
-using Amazon.Runtime;
-using Amazon.S3;
-using Amazon.S3.Model;
 using Azure.Storage;
 using Azure.Storage.Blobs;
 using Azure.Storage.Sas;
@@ -14,11 +11,14 @@ using Xunit;
 
 namespace BucketWatch.Core.Tests;
 
-/// <summary>E1-E4 against the local servers that tests/servers.sh starts.</summary>
+/// <summary>E1, E3, E4: one watch run by the engine against each local server that tests/servers.sh
+/// starts (E2, S3, is the engine tests' own source).</summary>
 public sealed class SourceServerTests
 {
+    private readonly string _target = Path.Combine(SourceKit.NewDataFolder(), "in");
+
     [Fact]
-    public async Task Azure_lists_reads_with_md5_moves_and_deletes()
+    public async Task Azure_watch_downloads_checking_md5_and_moves_the_files_at_the_source()
     {
         var name = "bw" + Guid.NewGuid().ToString("N")[..12];
         var key = new StorageSharedKeyCredential("devstoreaccount1",
@@ -30,30 +30,15 @@ public sealed class SourceServerTests
         var sas = new BlobSasBuilder(BlobContainerSasPermissions.All, DateTimeOffset.UtcNow.AddHours(1))
             { BlobContainerName = name }.ToSasQueryParameters(key).ToString();
 
-        var w = new WatchConfig { Source = SourceKind.AzureBlob, AzureContainerUrl = container.Uri.ToString() };
-        var src = SourceKit.FromStore(w, sas);
-        await SourceKit.Exercise(src, "in/", ["in/a.csv", "in/sub/b.csv"], "azure in/a.csv", md5: true,
-            "in/a.csv", "done/a.csv", "in/sub/b.csv", "", ["done/a.csv", "other.csv"]);
+        var w = new WatchConfig { Source = SourceKind.AzureBlob, AzureContainerUrl = container.Uri.ToString(), Prefix = "in/",
+            AfterDownload = SourceAction.MoveToPrefix, MoveToPrefix = "done" };
+        Assert.Equal(["a.csv", "sub/b.csv"], await Run(w, sas, 2));
+        Assert.Equal("azure in/a.csv", File.ReadAllText(Path.Combine(_target, "a.csv")));
+        Assert.Equal(["done/a.csv", "done/sub/b.csv", "other.csv"], await Listed(w, ""));
     }
 
     [Fact]
-    public async Task S3_lists_reads_with_etag_md5_moves_and_deletes()
-    {
-        var bucket = "bw" + Guid.NewGuid().ToString("N")[..12];
-        using var s3 = new AmazonS3Client(new BasicAWSCredentials("AKIDTEST", "secret"),
-            new AmazonS3Config { ServiceURL = SourceKit.Env("BW_S3"), ForcePathStyle = true, AuthenticationRegion = "us-east-1" });
-        await s3.PutBucketAsync(bucket);
-        foreach (var k in new[] { "in/a.csv", "in/sub/b.csv", "in/sub/", "other.csv" })
-            await s3.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = k, ContentBody = k.EndsWith('/') ? "" : "s3 " + k });
-
-        var w = new WatchConfig { Source = SourceKind.AmazonS3, S3Bucket = bucket, S3ServiceUrl = SourceKit.Env("BW_S3") };
-        var src = SourceKit.FromStore(w, "secret", "AKIDTEST");
-        await SourceKit.Exercise(src, "in/", ["in/a.csv", "in/sub/b.csv"], "s3 in/a.csv", md5: true,
-            "in/a.csv", "done/a.csv", "in/sub/b.csv", "", ["done/a.csv", "other.csv"]);
-    }
-
-    [Fact]
-    public async Task Sftp_pins_the_host_key_lists_reads_moves_and_deletes()
+    public async Task Sftp_watch_pins_the_host_key_downloads_and_deletes_the_files_at_the_source()
     {
         int port = int.Parse(SourceKit.Env("BW_SFTP_PORT"));
         string user = SourceKit.Env("BW_SFTP_USER"), password = SourceKit.Env("BW_SFTP_PASSWORD");
@@ -70,37 +55,45 @@ public sealed class SourceServerTests
         Assert.True(pin?.StartsWith("SHA256:"), error);
         Assert.NotNull(type);
 
-        var w = new WatchConfig { Source = SourceKind.Sftp, SftpHost = "127.0.0.1", SftpPort = port, SftpUser = user, SftpHostKey = pin };
-        var src = SourceKit.FromStore(w, password);
-        await SourceKit.Exercise(src, run, [run + "/a.txt", run + "/sub/b.txt"], "sftp a.txt", md5: false,
-            run + "/a.txt", run + "/done/x/a.txt", run + "/sub/b.txt", run, [run + "/done/x/a.txt"]);
+        var w = new WatchConfig { Source = SourceKind.Sftp, SftpHost = "127.0.0.1", SftpPort = port, SftpUser = user, SftpHostKey = pin,
+            Prefix = run, AfterDownload = SourceAction.Delete };
+        Assert.Equal(["a.txt", "sub/b.txt"], await Run(w, password, 2));
+        Assert.Equal("sftp a.txt", File.ReadAllText(Path.Combine(_target, "a.txt")));
+        Assert.Empty(await Listed(w, run));
     }
 
     [Fact]
-    public async Task WebDav_lists_reads_moves_and_deletes()
+    public async Task WebDav_watch_downloads_and_moves_the_files_at_the_source()
     {
-        string dav = SourceKit.Env("BW_DAV"), user = SourceKit.Env("BW_DAV_USER"), password = SourceKit.Env("BW_DAV_PASSWORD");
-        var run = "r" + Guid.NewGuid().ToString("N")[..8];
-        using (var http = new HttpClient { BaseAddress = new Uri(dav) })
-        {
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)));
-            foreach (var folder in new[] { run + "/", run + "/sub/" })
-                (await http.SendAsync(new HttpRequestMessage(new HttpMethod("MKCOL"), folder))).EnsureSuccessStatusCode();
-            foreach (var k in new[] { "a b.txt", "sub/b.txt" })
-                (await http.PutAsync(run + "/" + Uri.EscapeDataString(k).Replace("%2F", "/"), new StringContent("dav " + k))).EnsureSuccessStatusCode();
-        }
+        var run = await SourceKit.DavFolder("a b.txt", "sub/b.txt");
+        var w = new WatchConfig { Source = SourceKind.WebDav, WebDavUrl = SourceKit.Env("BW_DAV").TrimEnd('/'), WebDavUser = SourceKit.Env("BW_DAV_USER"),
+            Prefix = run, AfterDownload = SourceAction.MoveToPrefix, MoveToPrefix = run + "/done" };
+        Assert.Equal(["a b.txt", "sub/b.txt"], await Run(w, SourceKit.Env("BW_DAV_PASSWORD"), 2));
+        Assert.Equal("dav a b.txt", File.ReadAllText(Path.Combine(_target, "a b.txt")));
+        Assert.Equal([run + "/done/a b.txt", run + "/done/sub/b.txt"], await Listed(w, run));
+    }
 
-        var w = new WatchConfig { Source = SourceKind.WebDav, WebDavUrl = dav.TrimEnd('/'), WebDavUser = user };
-        var src = SourceKit.FromStore(w, password);
-        await SourceKit.Exercise(src, run, [run + "/a b.txt", run + "/sub/b.txt"], "dav a b.txt", md5: false,
-            run + "/a b.txt", run + "/done/x/a b.txt", run + "/sub/b.txt", run, [run + "/done/x/a b.txt"]);
+    /// <summary>Saves the watch and its secret, runs the engine until each file was moved or deleted at
+    /// the source, and returns the files in the target folder.</summary>
+    private async Task<List<string>> Run(WatchConfig w, string secret, int files)
+    {
+        (w.Name, w.PollSeconds, w.TargetFolder, w.StartFrom) = ("w", 1, _target, StartFrom.EverythingAlready);
+        CredentialStore.Set(w.SecretKey, secret);
+        await using (var engine = new EngineRun(new Settings { Watches = { w } }))
+            await engine.Until(() => SourceKit.Activity().Count(l => l.Contains("\"Kind\":\"SourceChanged\"")) == files);
+        return SourceKit.Files(_target);
+    }
+
+    /// <summary>The keys at the source under the prefix, through the watch's own source.</summary>
+    private static async Task<IEnumerable<string>> Listed(WatchConfig w, string prefix)
+    {
+        var src = SourceFactory.CreateFromStore(w, out _);
+        using (src as IDisposable) return (await SourceKit.List(src, prefix)).Select(o => o.Key);
     }
 
     [Fact]
     public async Task Refusals_name_what_is_missing_or_wrong()
     {
-        SourceKit.NewDataFolder();
         string Problem(WatchConfig w)
         {
             Assert.Null(SourceFactory.CreateFromStore(w, out var problem));
@@ -132,24 +125,17 @@ public sealed class SourceServerTests
     }
 }
 
-/// <summary>What the source tests share: a fresh data folder, the stored secret, the walk through a source.</summary>
+/// <summary>What the source and engine tests share: a fresh data folder, the local servers, what a run left.</summary>
 internal static class SourceKit
 {
     public static string Env(string name) => Environment.GetEnvironmentVariable(name)
         ?? throw new InvalidOperationException(name + " is not set: run `source tests/servers.sh` first.");
 
-    public static void NewDataFolder() => Environment.SetEnvironmentVariable("BUCKETWATCH_DATA",
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bw-src-" + Guid.NewGuid().ToString("N"))).FullName);
-
-    /// <summary>Saves the secret through the credential store and builds the source from the store.</summary>
-    public static IObjectSource FromStore(WatchConfig w, string secret, string keyId = null)
+    public static string NewDataFolder()
     {
-        NewDataFolder();
-        CredentialStore.Set(w.SecretKey, secret);
-        if (keyId != null) CredentialStore.Set(w.KeyIdKey, keyId);
-        var src = SourceFactory.CreateFromStore(w, out var problem);
-        Assert.True(src != null, problem);
-        return src;
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bw-src-" + Guid.NewGuid().ToString("N"))).FullName;
+        Environment.SetEnvironmentVariable("BUCKETWATCH_DATA", dir);
+        return dir;
     }
 
     public static async Task<List<RemoteObject>> List(IObjectSource src, string prefix)
@@ -167,19 +153,22 @@ internal static class SourceKit
         return (Encoding.UTF8.GetString(mem.ToArray()), MD5.HashData(mem.ToArray()), d.ExpectedMd5);
     }
 
-    /// <summary>Lists under the prefix, reads the first file, moves one and deletes another, then lists the rest.</summary>
-    public static async Task Exercise(IObjectSource src, string prefix, string[] keys, string text, bool md5,
-        string move, string moveTo, string delete, string afterPrefix, string[] after)
+    /// <summary>A new folder on the WebDAV server with these files ("dav " + name in each); its name.</summary>
+    public static async Task<string> DavFolder(params string[] files)
     {
-        var found = await List(src, prefix);
-        Assert.Equal(keys, found.Select(o => o.Key));
-        Assert.All(found, o => Assert.True(o.Size > 0 && o.ModifiedUtc > DateTime.UtcNow.AddHours(-1), o.Key));
-        var (read, hash, expected) = await Read(src, found[0]);
-        Assert.Equal(text, read);
-        if (md5) Assert.Equal(hash, expected);
-        await src.MoveAsync(found.Single(o => o.Key == move), moveTo, CancellationToken.None);
-        await src.DeleteAsync(found.Single(o => o.Key == delete), CancellationToken.None);
-        Assert.Equal(after, (await List(src, afterPrefix)).Select(o => o.Key));
-        (src as IDisposable)?.Dispose();
+        var run = "r" + Guid.NewGuid().ToString("N")[..8];
+        using var http = new HttpClient { BaseAddress = new Uri(Env("BW_DAV")) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(Env("BW_DAV_USER") + ":" + Env("BW_DAV_PASSWORD"))));
+        foreach (var folder in new[] { run + "/", run + "/sub/" })
+            (await http.SendAsync(new HttpRequestMessage(new HttpMethod("MKCOL"), folder))).EnsureSuccessStatusCode();
+        foreach (var k in files)
+            (await http.PutAsync(run + "/" + Uri.EscapeDataString(k).Replace("%2F", "/"), new StringContent("dav " + k))).EnsureSuccessStatusCode();
+        return run;
     }
+
+    public static string[] Activity() => File.Exists(Paths.ActivityFile) ? File.ReadAllLines(Paths.ActivityFile) : [];
+
+    public static List<string> Files(string dir) => !Directory.Exists(dir) ? [] :
+        Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f).Replace('\\', '/')).Order().ToList();
 }

@@ -2,7 +2,9 @@ using BucketWatch.Core;
 using BucketWatch.Core.Config;
 using Xunit;
 
-public class SyncFoldersTests
+namespace BucketWatch.Core.Tests;
+
+public sealed class SyncFoldersTests
 {
     [Fact]
     public void A_download_folder_inside_the_kinds_own_sync_folder_is_found()

@@ -35,7 +35,7 @@ public sealed class CliTests : IDisposable
         return (code, output.ToString());
     }
 
-    /// <summary>A licence file as the vendor's would look: a Pro payload far in the future, a made-up signature.</summary>
+    /// <summary>A license file as the vendor's would look: a Pro payload far in the future, a made-up signature.</summary>
     private static string Forged() =>
         $"{{\"Payload\":\"{Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"Plan\":\"Pro\",\"AddOns\":[\"CloudDrives\"],\"ExpiresUtc\":\"2099-01-01T00:00:00Z\",\"Email\":\"a@example.com\"}"))}\",\"Signature\":\"{Convert.ToBase64String(new byte[256])}\"}}";
 
@@ -60,41 +60,29 @@ public sealed class CliTests : IDisposable
     }
 
     [Fact]
-    public async Task Status_without_a_report_with_a_fresh_and_with_a_stale_heartbeat()
+    public async Task Status_without_a_report_and_with_a_stale_heartbeat()
     {
         var (code, text) = await Run("status");
         Assert.Equal(1, code);
         Assert.Contains("has not written a status", text);
 
-        WriteStatus(DateTime.UtcNow);
-        (code, text) = await Run("status");
-        Assert.Equal(0, code);
-        Assert.Contains("Service: running", text);
-        Assert.Contains("License: NOT valid, watches are paused", text);
-        Assert.Contains("Inbox", text);
-
-        WriteStatus(DateTime.UtcNow.AddHours(-2));
+        File.WriteAllText(Paths.StatusFile, JsonSerializer.Serialize(new ServiceStatus { HeartbeatUtc = DateTime.UtcNow.AddHours(-2) }));
         (code, text) = await Run("status");
         Assert.Equal(1, code);
         Assert.Contains("Service: NOT running", text);
     }
 
     [Fact]
-    public async Task License_status_refuses_no_licence_and_a_saved_licence_without_vendor_key()
+    public async Task License_status_refuses_without_a_license()
     {
         var (code, text) = await Run("license", "status");
         Assert.Equal(1, code);
-        Assert.Contains("No licence", text);
+        Assert.Contains("No license", text);
         Assert.Contains("license trial EMAIL", text);
-
-        File.WriteAllText(Paths.LicenseFile, Forged());
-        (code, text) = await Run("license", "status");
-        Assert.Equal(1, code);
-        Assert.Contains("not valid (this build holds no vendor key", text);
     }
 
     [Fact]
-    public async Task Trial_and_activate_are_refused_by_the_licence_server_stand_in()
+    public async Task Trial_and_activate_are_refused_by_the_license_server_stand_in()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -112,7 +100,7 @@ public sealed class CliTests : IDisposable
             {
                 var (code, text) = await Run(args);
                 Assert.Equal(1, code);
-                Assert.StartsWith("Refused: the licence server answered 403: this stand-in licence server grants no licences", text);
+                Assert.StartsWith("Refused: the license server answered 403: this stand-in license server grants no licenses", text);
             }
             Assert.False(File.Exists(Paths.LicenseFile));
         }
@@ -123,18 +111,18 @@ public sealed class CliTests : IDisposable
     }
 
     [Fact]
-    public async Task Import_refuses_a_missing_file_and_files_that_are_no_valid_licence()
+    public async Task Import_refuses_a_missing_file_and_files_that_are_no_valid_license()
     {
         var (code, text) = await Run("license", "import", Path.Combine(_data, "missing.lic"));
         Assert.Equal(1, code);
-        Assert.Contains("Refused: the licence file could not be read", text);
+        Assert.Contains("Refused: the license file could not be read", text);
         Assert.Contains("missing.lic", text);
 
         var file = Path.Combine(_data, "x.lic");
         File.WriteAllText(file, "not json");
         (code, text) = await Run("license", "import", file);
         Assert.Equal(1, code);
-        Assert.Contains("not a licence", text);
+        Assert.Contains("not a license", text);
 
         File.WriteAllText(file, Forged());
         (code, text) = await Run("license", "import", file);
@@ -185,7 +173,7 @@ public sealed class CliTests : IDisposable
     }
 
     [Fact]
-    public async Task Service_runs_writes_a_heartbeat_and_pauses_its_watches_without_a_licence()
+    public async Task Service_runs_writes_a_heartbeat_and_pauses_its_watches_without_a_license()
     {
         new Settings { Watches = { new WatchConfig { Name = "Inbox", Source = SourceKind.AzureBlob, AzureContainerUrl = "http://127.0.0.1:9/devstoreaccount1/none", TargetFolder = Path.Combine(_data, "in") } } }.Save();
         var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "bucketwatch-svc.dll")}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -201,7 +189,7 @@ public sealed class CliTests : IDisposable
             var (code, text) = await Run("status");
             Assert.Equal(0, code);
             Assert.Contains("Service: running", text);
-            Assert.Contains("License: NOT valid, watches are paused - No licence", text);
+            Assert.Contains("License: NOT valid, watches are paused - No license", text);
             Assert.Matches("Inbox: .*paused", text);
             Assert.NotEmpty(Directory.GetFiles(Paths.LogDir, "BucketWatch-svc-*.log"));
         }
@@ -211,11 +199,4 @@ public sealed class CliTests : IDisposable
             await service.WaitForExitAsync();
         }
     }
-
-    private static void WriteStatus(DateTime heartbeatUtc) =>
-        File.WriteAllText(Paths.StatusFile, JsonSerializer.Serialize(new ServiceStatus
-        {
-            Version = "1.0.0", HeartbeatUtc = heartbeatUtc, LicenseText = "No licence.",
-            Watches = { new WatchStatus { Name = "Inbox", StateText = "paused: no valid licence" } },
-        }));
 }

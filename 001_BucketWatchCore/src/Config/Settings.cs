@@ -4,7 +4,7 @@ using BucketWatch.Core.Alerts;
 
 namespace BucketWatch.Core.Config;
 
-/// <summary>The settings file: the watches, the alert settings and the licence server's address.
+/// <summary>The settings file: the watches, the alert settings and the license server's address.
 /// The engine reads it; the window's start writes it.</summary>
 public sealed class Settings
 {
@@ -19,16 +19,12 @@ public sealed class Settings
     };
 
     /// <summary>The settings in the file, or the defaults when there is none yet.</summary>
-    public static Settings Load(string? path = null)
-    {
-        path ??= Paths.SettingsFile;
-        return File.Exists(path) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(path), Json) ?? new() : new();
-    }
+    public static Settings Load() =>
+        File.Exists(Paths.SettingsFile) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(Paths.SettingsFile), Json) ?? new() : new();
 
-    public void Save(string? path = null)
+    public void Save()
     {
-        path ??= Paths.SettingsFile;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path, JsonSerializer.Serialize(this, Json));
+        Directory.CreateDirectory(Paths.DataDir);
+        File.WriteAllText(Paths.SettingsFile, JsonSerializer.Serialize(this, Json));
     }
 }

@@ -6,7 +6,7 @@ using Serilog;
 namespace BucketWatch.Core.Engine;
 
 /// <summary>What the watches did, one JSON line per event in the data folder's activity file.</summary>
-public sealed class ActivityLog(string? path = null)
+public sealed class ActivityLog
 {
     private static readonly object FileLock = new();
     private static readonly JsonSerializerOptions LineJson = new()
@@ -14,14 +14,12 @@ public sealed class ActivityLog(string? path = null)
         Converters = { new JsonStringEnumConverter() },
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
-    private readonly string _path = path ?? Paths.ActivityFile;
-
     public void Add(ActivityEvent e)
     {
         var line = JsonSerializer.Serialize(e, LineJson) + "\n";
         try
         {
-            lock (FileLock) File.AppendAllText(_path, line);
+            lock (FileLock) File.AppendAllText(Paths.ActivityFile, line);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

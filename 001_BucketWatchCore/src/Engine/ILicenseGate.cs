@@ -2,7 +2,7 @@ using BucketWatch.Core.Config;
 
 namespace BucketWatch.Core.Engine;
 
-/// <summary>The engine's view of the licence: whether the watches may run, and whether a program
+/// <summary>The engine's view of the license: whether the watches may run, and whether a program
 /// or webhook step may run after a download from this kind of source.</summary>
 public interface ILicenseGate
 {

@@ -9,12 +9,12 @@ namespace BucketWatch.Core.Engine;
 
 /// <summary>
 /// Runs the watches of the settings file (read again when it changes): each watch's cycle every
-/// PollSeconds while the licence allows it, and the status file with a heartbeat for `status`.
+/// PollSeconds while the license allows it, and the status file with a heartbeat for `status`.
 /// A watch whose source cannot be built shows why and is tried again at its next check.
 /// </summary>
 public sealed class WatchEngine(ILicenseGate gate, string version)
 {
-    private const string PausedText = "paused: no valid licence";
+    private const string PausedText = "paused: no valid license";
     private static readonly TimeSpan Tick = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan HeartbeatEvery = TimeSpan.FromSeconds(30);
 
@@ -62,15 +62,6 @@ public sealed class WatchEngine(ILicenseGate gate, string version)
         }
     }
 
-    /// <summary>One pass at once, for tests: the settings, one cycle of each watch (while allowed), the status.</summary>
-    internal async Task RunPassAsync(CancellationToken ct)
-    {
-        Paths.EnsureAll();
-        var (allowed, _) = Refresh();
-        if (allowed) await Task.WhenAll(_slots.Values.Select(s => RunSlotAsync(s, ct))).ConfigureAwait(false);
-        WriteStatus(allowed);
-    }
-
     /// <summary>Asks the gate and reads the settings again when the file changed.</summary>
     private (bool Allowed, bool Changed) Refresh()
     {
@@ -78,7 +69,7 @@ public sealed class WatchEngine(ILicenseGate gate, string version)
         var changed = allowed != _allowed;
         if (changed)
         {
-            if (allowed) Log.Information("The licence allows running: {License}", gate.StatusText);
+            if (allowed) Log.Information("The license allows running: {License}", gate.StatusText);
             else Log.Warning("The watches are paused: {License}", gate.StatusText);
             _allowed = allowed;
         }
@@ -127,6 +118,16 @@ public sealed class WatchEngine(ILicenseGate gate, string version)
         slot.NextPollUtc = DateTime.UtcNow.AddSeconds(Math.Max(1, w.PollSeconds));
         try
         {
+            // A secret or sign-in saved since the source was built (`bucketwatch-svc secret`, the
+            // dialog) builds it again, as a change of the watch's settings does.
+            var secrets = StoredSecrets(w);
+            if (slot.Source != null && secrets != slot.Secrets)
+            {
+                Log.Information("Watch {Watch}: its saved secret or sign-in changed", w.Name);
+                slot.Dispose();
+                (slot.Source, slot.Runner) = (null, null);
+            }
+            slot.Secrets = secrets;
             if (slot.Runner == null)
             {
                 string? problem = null;
@@ -142,6 +143,8 @@ public sealed class WatchEngine(ILicenseGate gate, string version)
             }
             slot.Problem = null;
             await slot.Runner.RunCycleAsync(ct).ConfigureAwait(false);
+            // A sign-in the source renewed and rotated in this cycle is its own, not a new one.
+            if (SourceKinds.IsOAuth(w.Source)) slot.Secrets = StoredSecrets(w);
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
@@ -158,6 +161,11 @@ public sealed class WatchEngine(ILicenseGate gate, string version)
         }
     }
 
+    /// <summary>What the stores hold for the watch's source: its secrets and its sign-in.</summary>
+    private static string StoredSecrets(WatchConfig w) => string.Join("\n",
+        new[] { w.SecretKey, w.KeyIdKey, w.PassphraseKey }.Select(key => CredentialStore.TryGet(key, out _))
+            .Append(CredentialStore.TryGet(w.OAuthKey, out _, Paths.TokensFile)));
+
     private void WriteStatus(bool allowed)
     {
         var watches = _slots.Values.Select(s =>
@@ -170,7 +178,7 @@ public sealed class WatchEngine(ILicenseGate gate, string version)
             return st;
         }).ToList();
         var notice = !allowed
-            ? "The watches are paused until a valid licence is in place (bucketwatch-svc license trial, activate or import)."
+            ? "The watches are paused until a valid license is in place (bucketwatch-svc license trial, activate or import)."
             : null;
         if (_settingsProblem != null) notice = notice == null ? _settingsProblem : notice + " " + _settingsProblem;
         try
@@ -197,6 +205,7 @@ public sealed class WatchEngine(ILicenseGate gate, string version)
         public WatchConfig Watch { get; } = watch;
         public string Json { get; } = json;
         public IObjectSource? Source { get; set; }
+        public string? Secrets { get; set; }
         public WatchRunner? Runner { get; set; }
         public string? Problem { get; set; }
         public WatchStatus? Status { get; set; }

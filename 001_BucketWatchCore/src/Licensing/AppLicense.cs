@@ -7,7 +7,7 @@ using BucketWatch.Core.Config;
 
 namespace BucketWatch.Core.Licensing;
 
-/// <summary>What a licence grants: the signed part of a licence.</summary>
+/// <summary>What a license grants: the signed part of a license.</summary>
 internal sealed class LicensePayload
 {
     /// <summary>"Pro" or "Basic".</summary>
@@ -19,7 +19,7 @@ internal sealed class LicensePayload
     public bool Trial { get; set; }
 }
 
-/// <summary>A licence as the server answers it and as the file holds it: the payload's bytes and the
+/// <summary>A license as the server answers it and as the file holds it: the payload's bytes and the
 /// vendor's signature over them (RSA, PKCS#1 v1.5, SHA-256), both base64.</summary>
 internal sealed class SignedLicense
 {
@@ -27,8 +27,8 @@ internal sealed class SignedLicense
     public string Signature { get; set; } = "";
 }
 
-/// <summary>The licence: trial and activation ask the licence server (the settings' LicenseServer),
-/// import reads a licence file. A licence is taken only with a valid signature by the vendor's key,
+/// <summary>The license: trial and activation ask the license server (the settings' LicenseServer),
+/// import reads a license file. A license is taken only with a valid signature by the vendor's key,
 /// whose public half the build folds in as assembly metadata "LicensePublicKey" (RSA key XML).</summary>
 public static class AppLicense
 {
@@ -37,7 +37,7 @@ public static class AppLicense
     private static string _problem = "";
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
-    /// <summary>A valid licence or trial that has not expired.</summary>
+    /// <summary>A valid license or trial that has not expired.</summary>
     public static bool IsAllowedToRun => Valid is not null;
 
     /// <summary>Running with the Pro plan.</summary>
@@ -47,7 +47,7 @@ public static class AppLicense
 
     private static LicensePayload? Valid => _license is { } l && l.ExpiresUtc > DateTime.UtcNow ? l : null;
 
-    /// <summary>Reads the saved licence, checking its signature again.</summary>
+    /// <summary>Reads the saved license, checking its signature again.</summary>
     public static void Initialize()
     {
         LicensePayload? license = null;
@@ -63,21 +63,21 @@ public static class AppLicense
         (_license, _problem) = (license, problem ?? "");
     }
 
-    /// <summary>The licence state and what to do.</summary>
+    /// <summary>The license state and what to do.</summary>
     public static string StatusText()
     {
-        const string todo = "Start the 7-day trial with 'bucketwatch-svc license trial EMAIL', activate a purchased key with 'bucketwatch-svc license activate KEY EMAIL' or import a licence file with 'bucketwatch-svc license import FILE'.";
+        const string todo = "Start the 7-day trial with 'bucketwatch-svc license trial EMAIL', activate a purchased key with 'bucketwatch-svc license activate KEY EMAIL' or import a license file with 'bucketwatch-svc license import FILE'.";
         if (_license is { } l)
         {
-            var what = l.Trial ? $"Trial ({l.Plan})" : $"{l.Plan} licence";
+            var what = l.Trial ? $"Trial ({l.Plan})" : $"{l.Plan} license";
             var addOns = l.AddOns.Count > 0 ? " with " + string.Join(", ", l.AddOns) : "";
             return l.ExpiresUtc > DateTime.UtcNow
                 ? $"{what}{addOns} for {l.Email}, valid until {l.ExpiresUtc:yyyy-MM-dd}."
                 : $"{what} for {l.Email} expired on {l.ExpiresUtc:yyyy-MM-dd}. " + todo;
         }
         return _problem.Length > 0
-            ? $"The saved licence is not valid ({_problem}). " + todo
-            : "No licence. " + todo;
+            ? $"The saved license is not valid ({_problem}). " + todo
+            : "No license. " + todo;
     }
 
     public static Task<(bool Ok, string Message)> StartTrialAsync(string email) =>
@@ -95,12 +95,12 @@ public static class AppLicense
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            return Task.FromResult((false, $"the licence file could not be read ({ex.Message})"));
+            return Task.FromResult((false, $"the license file could not be read ({ex.Message})"));
         }
         return Task.FromResult(Take(text));
     }
 
-    /// <summary>POSTs to {LicenseServer}/{verb}; the answer is a signed licence or {"error": "..."}.</summary>
+    /// <summary>POSTs to {LicenseServer}/{verb}; the answer is a signed license or {"error": "..."}.</summary>
     private static async Task<(bool Ok, string Message)> AskServerAsync(string verb, Dictionary<string, string> body)
     {
         var url = Settings.Load().LicenseServer.TrimEnd('/') + "/" + verb;
@@ -109,12 +109,12 @@ public static class AppLicense
             using var response = await Http.PostAsJsonAsync(url, body).ConfigureAwait(false);
             var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
-                return (false, $"the licence server answered {(int)response.StatusCode}: {ErrorOf(text)}");
+                return (false, $"the license server answered {(int)response.StatusCode}: {ErrorOf(text)}");
             return Take(text);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException or InvalidOperationException)
         {
-            return (false, $"the licence server {url} could not be reached ({ex.Message})");
+            return (false, $"the license server {url} could not be reached ({ex.Message})");
         }
     }
 
@@ -130,7 +130,7 @@ public static class AppLicense
         return text;
     }
 
-    /// <summary>Takes a licence with a valid signature: saves it and reads it back.</summary>
+    /// <summary>Takes a license with a valid signature: saves it and reads it back.</summary>
     private static (bool Ok, string Message) Take(string text)
     {
         if (Verify(text, out var problem) is null) return (false, problem!);
@@ -140,13 +140,13 @@ public static class AppLicense
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return (false, $"the licence could not be saved ({ex.Message})");
+            return (false, $"the license could not be saved ({ex.Message})");
         }
         Initialize();
         return IsAllowedToRun ? (true, StatusText()) : (false, StatusText());
     }
 
-    /// <summary>The payload of a licence whose signature the vendor's public key verifies, else null.</summary>
+    /// <summary>The payload of a license whose signature the vendor's public key verifies, else null.</summary>
     private static LicensePayload? Verify(string text, out string? problem)
     {
         problem = null;
@@ -165,14 +165,14 @@ public static class AppLicense
         }
         if (signed is null || payload.Length == 0 || signature.Length == 0)
         {
-            problem = "this is not a licence (no signed payload)";
+            problem = "this is not a license (no signed payload)";
             return null;
         }
         var publicKey = typeof(AppLicense).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => string.Equals(a.Key, "LicensePublicKey", StringComparison.Ordinal))?.Value ?? "";
         if (publicKey.Length == 0)
         {
-            problem = "this build holds no vendor key, so no licence can be checked or taken";
+            problem = "this build holds no vendor key, so no license can be checked or taken";
             return null;
         }
         try
@@ -181,16 +181,16 @@ public static class AppLicense
             rsa.FromXmlString(publicKey);
             if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
             {
-                problem = "the licence's signature is not valid";
+                problem = "the license's signature is not valid";
                 return null;
             }
             var result = JsonSerializer.Deserialize<LicensePayload>(Encoding.UTF8.GetString(payload), Json);
-            if (result is null) problem = "the licence holds no payload";
+            if (result is null) problem = "the license holds no payload";
             return result;
         }
         catch (Exception ex) when (ex is CryptographicException or JsonException or FormatException)
         {
-            problem = $"the licence could not be checked ({ex.Message})";
+            problem = $"the license could not be checked ({ex.Message})";
             return null;
         }
     }

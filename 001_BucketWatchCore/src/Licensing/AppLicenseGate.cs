@@ -3,12 +3,12 @@ using BucketWatch.Core.Engine;
 
 namespace BucketWatch.Core.Licensing;
 
-/// <summary>The engine's view of the licence: the watches run with a valid licence or trial; a
+/// <summary>The engine's view of the license: the watches run with a valid license or trial; a
 /// program or webhook step needs the Pro plan, and after SFTP, WebDAV and cloud drives also the
 /// Cloud Drives add-on.</summary>
 public sealed class AppLicenseGate : ILicenseGate
 {
-    /// <summary>Reads the saved licence again on each check, so one taken with
+    /// <summary>Reads the saved license again on each check, so one taken with
     /// `bucketwatch-svc license …` reaches the running service.</summary>
     public bool IsAllowedToRun
     {

@@ -8,7 +8,7 @@ public static class PlanPolicy
     /// <summary>A program or webhook step after a download: the Pro plan.</summary>
     public static bool CurrentProcessAllowed()
     {
-        // The window does not go through the service's start: read the saved licence here.
+        // The window does not go through the service's start: read the saved license here.
         AppLicense.Initialize();
         return AppLicense.HasPro;
     }

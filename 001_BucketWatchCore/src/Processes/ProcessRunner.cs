@@ -22,12 +22,11 @@ public interface IProcessRunner
 
 /// <summary>Starts the program with its arguments one by one (never through a shell), or POSTs the
 /// files to the webhook.</summary>
-public sealed class ProcessRunner(HttpClient? http = null) : IProcessRunner
+public sealed class ProcessRunner : IProcessRunner
 {
     private const int MaxOutput = 4000;
-    private static readonly HttpClient SharedHttp = new();
+    private static readonly HttpClient Http = new();
     private static readonly Regex Placeholder = new(@"\{(file|files|name|folder|key|watch|count)\}", RegexOptions.CultureInvariant);
-    private readonly HttpClient _http = http ?? SharedHttp;
 
     public Task<ProcessResult> RunAsync(WatchConfig watch, List<ProcessFile> files, string? webhookUrl, CancellationToken ct) =>
         watch.Process.Kind == ProcessKind.Webhook ? PostAsync(watch, files, webhookUrl, ct) : StartAsync(watch, files, ct);
@@ -128,7 +127,7 @@ public sealed class ProcessRunner(HttpClient? http = null) : IProcessRunner
         try
         {
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
-            using var resp = await _http.PostAsync(url!.Trim(), content, limit.Token).ConfigureAwait(false);
+            using var resp = await Http.PostAsync(url!.Trim(), content, limit.Token).ConfigureAwait(false);
             var text = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             text = text.Length > MaxOutput ? text[..MaxOutput] : text.Trim();
             var code = (int)resp.StatusCode;
