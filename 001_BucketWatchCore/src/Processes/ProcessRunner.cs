@@ -25,7 +25,7 @@ public interface IProcessRunner
 public sealed class ProcessRunner : IProcessRunner
 {
     private const int MaxOutput = 4000;
-    private static readonly HttpClient Http = new();
+    private static readonly HttpClient SharedHttp = new();
     private static readonly Regex Placeholder = new(@"\{(file|files|name|folder|key|watch|count)\}", RegexOptions.CultureInvariant);
 
     public Task<ProcessResult> RunAsync(WatchConfig watch, List<ProcessFile> files, string? webhookUrl, CancellationToken ct) =>
@@ -127,7 +127,7 @@ public sealed class ProcessRunner : IProcessRunner
         try
         {
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
-            using var resp = await Http.PostAsync(url!.Trim(), content, limit.Token).ConfigureAwait(false);
+            using var resp = await SharedHttp.PostAsync(url!.Trim(), content, limit.Token).ConfigureAwait(false);
             var text = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             text = text.Length > MaxOutput ? text[..MaxOutput] : text.Trim();
             var code = (int)resp.StatusCode;
