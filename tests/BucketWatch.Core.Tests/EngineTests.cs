@@ -231,7 +231,7 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public async Task Status_file_shows_the_license_pause_build_problems_and_the_heartbeat()
+    public async Task Status_file_shows_the_license_pause_and_build_problems()
     {
         await _s3.PutBucketAsync(_bucket);
         await Put("s.csv", "s");
