@@ -57,7 +57,7 @@ public static class Cli
         output.WriteLine("  bucketwatch-svc.exe secret set-webhook WATCHID     save the webhook URL of a watch's program step (standard input; administrator)");
         // Exit code 0 only when help was asked for. The usage text shown after a malformed command
         // exits with 1.
-        return args[0] is "--help" or "-h" ? 0 : 1;
+        return args[0].ToLowerInvariant() is "--help" or "-h" ? 0 : 1;
     }
 
     /// <summary>Prints what the running service reports about itself.</summary>
