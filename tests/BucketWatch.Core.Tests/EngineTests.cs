@@ -86,6 +86,28 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(["done/sub/2.csv"], (await _s3.ListObjectsV2Async(new() { BucketName = _bucket })).S3Objects.Select(o => o.Key));
         Assert.Equal(["1.csv"], SourceKit.Files(del.TargetFolder));
         Assert.Equal(["sub/2.csv"], SourceKit.Files(mv.TargetFolder));
+
+        // WebDAV takes a file once its listing holds still: one replaced while the program is retried
+        // for its old copy stays at the source until the new version is downloaded.
+        var run = await SourceKit.DavFolder("a.txt");
+        var ok = Path.Combine(_dir, "ok");
+        var dav = new WatchConfig { Name = "dav", Source = SourceKind.WebDav, Prefix = run, TargetFolder = Path.Combine(_dir, "dav"), StartFrom = StartFrom.EverythingAlready,
+            AfterDownload = SourceAction.Delete, Process = { Enabled = true, Command = "test", Arguments = ["-f", ok] } };
+        using var source = new WebDavSource(SourceKit.Env("BW_DAV"), SourceKit.Env("BW_DAV_USER"), SourceKit.Env("BW_DAV_PASSWORD"));
+        var now = DateTime.UtcNow;
+        var runner = new WatchRunner(dav, source, new StateStore(dav.Id), new ActivityLog(), new Sink([]), new ProcessRunner(),
+            () => null, () => new AlertSettings(), () => true, () => now);
+        await runner.RunCycleAsync(default);
+        await runner.RunCycleAsync(default); // downloaded; the program fails
+        using (var http = SourceKit.Dav())
+            (await http.PutAsync(run + "/a.txt", new StringContent("new version"))).EnsureSuccessStatusCode();
+        File.WriteAllText(ok, "");
+        now = now.AddMinutes(1);
+        await runner.RunCycleAsync(default);
+        Assert.Single(await SourceKit.List(source, run));
+        await runner.RunCycleAsync(default);
+        Assert.Equal("new version", File.ReadAllText(Path.Combine(dav.TargetFolder, "a.txt")));
+        Assert.Empty(await SourceKit.List(source, run));
     }
 
     [Fact]

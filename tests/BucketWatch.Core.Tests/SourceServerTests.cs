@@ -157,14 +157,21 @@ internal static class SourceKit
     public static async Task<string> DavFolder(params string[] files)
     {
         var run = "r" + Guid.NewGuid().ToString("N")[..8];
-        using var http = new HttpClient { BaseAddress = new Uri(Env("BW_DAV")) };
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(Env("BW_DAV_USER") + ":" + Env("BW_DAV_PASSWORD"))));
+        using var http = Dav();
         foreach (var folder in new[] { run + "/", run + "/sub/" })
             (await http.SendAsync(new HttpRequestMessage(new HttpMethod("MKCOL"), folder))).EnsureSuccessStatusCode();
         foreach (var k in files)
             (await http.PutAsync(run + "/" + Uri.EscapeDataString(k).Replace("%2F", "/"), new StringContent("dav " + k))).EnsureSuccessStatusCode();
         return run;
+    }
+
+    /// <summary>A client of the WebDAV server, signed in.</summary>
+    public static HttpClient Dav()
+    {
+        var http = new HttpClient { BaseAddress = new Uri(Env("BW_DAV")) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(Env("BW_DAV_USER") + ":" + Env("BW_DAV_PASSWORD"))));
+        return http;
     }
 
     public static string[] Activity() => File.Exists(Paths.ActivityFile) ? File.ReadAllLines(Paths.ActivityFile) : [];

@@ -449,7 +449,8 @@ public sealed class WatchRunner
         foreach (var (key, e) in State.Items.Where(kv => kv.Value.State == SeenState.Downloaded && kv.Value.ProcessDone).ToList())
         {
             if (action == SourceAction.Leave || !byKey.TryGetValue(key, out var obj)) { e.State = SeenState.Done; continue; }
-            if (e.NextAttemptUtc > now) continue;
+            // A newer version not yet taken (held back until its listing is stable) stays at the source.
+            if (e.NextAttemptUtc > now || obj.Version != e.Version) continue;
             try
             {
                 if (action == SourceAction.Delete)
@@ -469,6 +470,19 @@ public sealed class WatchRunner
                 e.LastError = null;
                 _activity.Add(new ActivityEvent { TimeUtc = _now(), Watch = _w.Name, Kind = ActivityKind.SourceChanged,
                     Key = key, Message = action == SourceAction.Delete ? "Deleted from the bucket after the download" : $"Moved to {_w.MoveToPrefix} in the bucket" });
+                if (e.Alerted)
+                {
+                    e.Alerted = false;
+                    await _alerts.RaiseAsync(new AlertMessage
+                    {
+                        Key = "src:" + _w.Id + ":" + key,
+                        Watch = _w.Name,
+                        Title = $"'{Path.GetFileName(e.LocalPath ?? key)}' was {(action == SourceAction.Delete ? "deleted" : "moved")} in the bucket after earlier failures",
+                        Body = key,
+                        Resolved = true,
+                        TimeUtc = _now(),
+                    }, ct).ConfigureAwait(false);
+                }
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {

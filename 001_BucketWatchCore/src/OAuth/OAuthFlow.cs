@@ -164,8 +164,10 @@ public static class OAuthFlow
 
             // Requests without code or error get an empty page and the loop keeps waiting.
             bool ours = query.ContainsKey("code") || query.ContainsKey("error");
+            // An error answer (consent denied, say) is not a connection.
             string body = ours
-                ? "<html><body style=\"font-family:sans-serif\"><h3>BucketWatch is connected.</h3>"
+                ? "<html><body style=\"font-family:sans-serif\"><h3>BucketWatch is "
+                  + (query.ContainsKey("error") ? "not connected: the sign-in did not finish.</h3>" : "connected.</h3>")
                   + "<p>You can close this window and go back to BucketWatch.</p></body></html>"
                 : "<html><body></body></html>";
             byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
