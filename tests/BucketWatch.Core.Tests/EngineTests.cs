@@ -148,6 +148,24 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public async Task A_program_that_finished_is_not_run_again_after_a_restart()
+    {
+        await _s3.PutBucketAsync(_bucket);
+        string script = Path.Combine(_dir, "slow.sh"), runs = Path.Combine(_dir, "runs.txt");
+        File.WriteAllText(script, "#!/bin/sh\necho \"$1\" >> \"$2\"\n[ \"$1\" = b.csv ] && [ ! -f \"$2.go\" ] && sleep 60\nexit 0\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Watch("p", w => { w.Process.Enabled = true; w.Process.Command = script; w.Process.Arguments = ["{name}", runs]; });
+        await Put("a.csv", "a");
+        await Put("b.csv", "b");
+        await using (var engine = new EngineRun(_settings)) // stopped while the program runs for b.csv
+            await engine.Until(() => File.Exists(runs) && File.ReadAllLines(runs).Length == 2);
+        File.WriteAllText(runs + ".go", "");
+        await using (var engine = new EngineRun(_settings))
+            await engine.Until(() => SourceKit.Activity().Count(l => l.Contains("\"Kind\":\"ProcessOk\"")) > 1);
+        Assert.Equal(["a.csv", "b.csv", "b.csv"], File.ReadAllLines(runs));
+    }
+
+    [Fact]
     public async Task Without_the_Pro_plan_a_notice_is_logged_instead_of_running_the_program()
     {
         await _s3.PutBucketAsync(_bucket);

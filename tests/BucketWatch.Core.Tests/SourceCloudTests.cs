@@ -52,7 +52,8 @@ public sealed class SourceCloudTests
             if (r.RequestUri.AbsolutePath == "/drive/v3/files/a1") return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(A) };
             if (q.Contains("name='In' and 'root' in parents")) return Json("""{"files":[{"id":"F1","name":"In"}]}""");
             if (q.Contains("'F1' in parents") && !q.Contains("&pageToken=")) return Json($$"""{"nextPageToken":"p2","files":[{"id":"a1","name":"a.txt","mimeType":"text/plain","size":"11","md5Checksum":"{{AMd5}}","modifiedTime":"2024-05-01T10:00:00Z","version":"7"},{"id":"g1","name":"Plan","mimeType":"application/vnd.google-apps.document"}]}""");
-            if (q.Contains("'F1' in parents")) return Json("""{"files":[{"id":"F2","name":"sub","mimeType":"application/vnd.google-apps.folder"}]}""");
+            if (q.Contains("'F1' in parents")) return Json("""{"files":[{"id":"F3","name":"sub","mimeType":"application/vnd.google-apps.folder"},{"id":"F2","name":"sub","mimeType":"application/vnd.google-apps.folder"}]}""");
+            if (q.Contains("'F3' in parents")) return Json("""{"files":[{"id":"c1","name":"B.TXT","size":"3","version":"1"}]}""");
             if (q.Contains("'F2' in parents")) return Json("""{"files":[{"id":"b2","name":"b.txt","size":"3","version":"4"},{"id":"b1","name":"B.TXT","size":"3","version":"5"}]}""");
             return new HttpResponseMessage(HttpStatusCode.NotFound);
         };
@@ -60,7 +61,7 @@ public sealed class SourceCloudTests
         var src = cloud.Build(w, new SourceBuildOptions { DriveRoot = "https://drive.test/drive/v3", Delay = (t, _) => { waits.Add(t); return Task.CompletedTask; } });
 
         var found = await SourceKit.List(src, "In");
-        Assert.Equal(["In/a.txt", "In/sub/B.TXT", "In/sub/b (b2).txt"], found.Select(o => o.Key));
+        Assert.Equal(["In/a.txt", "In/sub (F3)/B.TXT", "In/sub/B.TXT", "In/sub/b (b2).txt"], found.Select(o => o.Key));
         Assert.Equal([TimeSpan.FromSeconds(7)], waits);
         Assert.StartsWith("1 Google Docs", src.ListingNote);
         var (text, md5, expected) = await SourceKit.Read(src, found[0]);

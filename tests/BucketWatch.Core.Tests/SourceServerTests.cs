@@ -50,13 +50,14 @@ public sealed class SourceServerTests
             c.CreateDirectory("/" + run + "/sub");
             foreach (var k in new[] { "a.txt", "sub/b.txt" })
                 c.WriteAllText($"/{run}/{k}", "sftp " + k);
+            c.SymbolicLink("/" + run, $"/{run}-link");
         }
         var (pin, type, error) = await SftpSource.ProbeHostKeyAsync("127.0.0.1", port, CancellationToken.None);
         Assert.True(pin?.StartsWith("SHA256:"), error);
         Assert.NotNull(type);
 
         var w = new WatchConfig { Source = SourceKind.Sftp, SftpHost = "127.0.0.1", SftpPort = port, SftpUser = user, SftpHostKey = pin,
-            Prefix = run, AfterDownload = SourceAction.Delete };
+            Prefix = run + "-link", AfterDownload = SourceAction.Delete };
         Assert.Equal(["a.txt", "sub/b.txt"], await Run(w, password, 2));
         Assert.Equal("sftp a.txt", File.ReadAllText(Path.Combine(_target, "a.txt")));
         Assert.Empty(await Listed(w, run));

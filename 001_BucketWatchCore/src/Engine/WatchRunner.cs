@@ -387,6 +387,7 @@ public sealed class WatchRunner
                 e.LastError = null;
                 e.NextAttemptUtc = null;
             }
+            _store.Save(State); // a stop before the next file must not run this one again
             var text = result.FireAndForget ? $"Started for {what} (not waiting, so the result is not known)" : $"Finished for {what} (exit code {result.ExitCode})";
             _activity.Add(new ActivityEvent { TimeUtc = _now(), Watch = _w.Name, Kind = ActivityKind.ProcessOk,
                 Key = files[0].Key, Message = Join(text, result.Output) });

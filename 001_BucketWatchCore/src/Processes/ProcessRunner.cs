@@ -25,7 +25,7 @@ public interface IProcessRunner
 public sealed class ProcessRunner : IProcessRunner
 {
     private const int MaxOutput = 4000;
-    private static readonly HttpClient SharedHttp = new();
+    private static readonly HttpClient SharedHttp = new() { Timeout = Timeout.InfiniteTimeSpan }; // the watch's own time limit applies
     private static readonly Regex Placeholder = new(@"\{(file|files|name|folder|key|watch|count)\}", RegexOptions.CultureInvariant);
 
     public Task<ProcessResult> RunAsync(WatchConfig watch, List<ProcessFile> files, string? webhookUrl, CancellationToken ct) =>

@@ -96,6 +96,7 @@ public sealed class GoogleDriveSource : IObjectSource, IDisposable
         try
         {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // Drive happily holds two same-named files
+        var seenFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // and folders
         // Sorting by id keeps the choice stable across listings: the same duplicate always gets
         // the suffix.
         foreach (var f in files.OrderBy(x => x.GetProperty("id").GetString(), StringComparer.Ordinal))
@@ -106,7 +107,7 @@ public sealed class GoogleDriveSource : IObjectSource, IDisposable
 
             if (mime == FolderMime)
             {
-                await WalkAsync(id, Join(folderKey, name), depth + 1, into, ct).ConfigureAwait(false);
+                await WalkAsync(id, Join(folderKey, seenFolders.Add(name) ? name : Unique(name, id)), depth + 1, into, ct).ConfigureAwait(false);
                 continue;
             }
             if (mime.StartsWith("application/vnd.google-apps.", StringComparison.Ordinal))

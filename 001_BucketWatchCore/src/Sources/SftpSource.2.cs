@@ -84,10 +84,12 @@ public sealed class SftpSource : IObjectSource
         // Entries that are neither folders nor regular files are left out of the result.
         foreach (var e in entries)
         {
-            // Keys are stored without the leading slash; each operation below adds it back.
-            if (e.IsDirectory) Walk(s, e.FullPath, depth + 1, into, skipped, ct);
+            // Keys are stored without the leading slash; each operation below adds it back. They
+            // follow the folder as asked, not the server's full path, which resolves a linked folder.
+            var path = folder.TrimEnd('/') + "/" + e.Name;
+            if (e.IsDirectory) Walk(s, path, depth + 1, into, skipped, ct);
             else if (e.IsFile)
-                into.Add(new RemoteObject(e.FullPath.TrimStart('/'), e.Size, "", e.ModifiedUtc.ToUniversalTime()));
+                into.Add(new RemoteObject(path.TrimStart('/'), e.Size, "", e.ModifiedUtc.ToUniversalTime()));
         }
     }
 
