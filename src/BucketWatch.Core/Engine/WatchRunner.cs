@@ -267,7 +267,7 @@ public sealed class WatchRunner
             }
             try
             {
-                var bytes = await Downloader.DownloadAsync(_source, obj, path!, _w.TargetFolder, ct).ConfigureAwait(false);
+                var bytes = await Downloader.DownloadAsync(_source, obj, path, _w.TargetFolder, ct).ConfigureAwait(false);
                 entry.State = SeenState.Downloaded;
                 entry.LocalPath = path;
                 entry.DownloadedUtc = _now();
@@ -464,7 +464,7 @@ public sealed class WatchRunner
                     if (target.Length == 0) throw new InvalidOperationException("No prefix to move the file to is set.");
                     var prefix = _w.EffectivePrefix;
                     var rest = prefix.Length > 0 && key.StartsWith(prefix, StringComparison.Ordinal) ? key[prefix.Length..] : key;
-                    await _source.MoveAsync(obj, target!.TrimEnd('/') + "/" + rest.TrimStart('/'), ct).ConfigureAwait(false);
+                    await _source.MoveAsync(obj, target.TrimEnd('/') + "/" + rest.TrimStart('/'), ct).ConfigureAwait(false);
                 }
                 e.State = SeenState.Done;
                 e.Attempts = 0;

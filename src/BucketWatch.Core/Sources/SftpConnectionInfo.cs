@@ -1,6 +1,3 @@
-using Renci.SshNet;
-using Renci.SshNet.Common;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace BucketWatch.Core.Sources;

@@ -8,7 +8,7 @@ using Renci.SshNet.Sftp;
 namespace BucketWatch.Core.Sources;
 
 /// <summary>
-/// Server-SFTP-source. The server's host key is verified against the fingerprint confirmed at
+/// The SFTP source. The server's host key is verified against the fingerprint confirmed at
 /// setup (trust on first use); a changed key is a hard stop, so a hijacked address cannot
 /// receive requests.
 /// </summary>
@@ -40,7 +40,7 @@ public sealed class SftpSource : IObjectSource
     /// <summary>
     /// A session cannot be shared between two operations running at the same time, so the
     /// scan lists on a connection of its own. Everything is walked in one session — the set
-    /// is snapshotted up front and only enumerated afterwards (the snapshot rule).
+    /// is snapshotted up front and only enumerated afterwards.
     /// </summary>
     public async IAsyncEnumerable<RemoteObject> ListAsync(
         string? prefix, [EnumeratorCancellation] CancellationToken ct)
