@@ -1,10 +1,5 @@
-using System.Runtime.Versioning;
 using BucketWatch.Core.Config;
-using BucketWatch.Core.Engine;
-using BucketWatch.Core.Licensing;
 using BucketWatch.Core.Logging;
-using BucketWatch.Core.Processes;
-using BucketWatch.Core.Sources;
 using Microsoft.Extensions.Hosting;
 using Serilog;
 
@@ -13,7 +8,7 @@ namespace BucketWatch.Svc;
 internal class Program
 {
     /// <summary>The name under which the service is known to Windows - visible in the Services panel.</summary>
-    private const string ServiceDisplayName = "BucketWatch";
+    private const string ServiceName = "BucketWatch";
 
     private static async Task<int> Main(string[] args)
     {
@@ -53,7 +48,7 @@ internal class Program
             var builder = Host.CreateApplicationBuilder(args);
             // Outside the Windows service manager this has no effect, and the host runs as a
             // console process.
-            builder.Services.AddWindowsService(o => o.ServiceName = ServiceDisplayName);
+            builder.Services.AddWindowsService(o => o.ServiceName = ServiceName);
             builder.Services.AddHostedService<WatchService>();
             await builder.Build().RunAsync();
             return 0;

@@ -172,8 +172,8 @@ internal sealed class WatchDialog : Form
         _sas = new() { Width = 420, UseSystemPasswordChar = true, PlaceholderText = "SAS token (read + list)" };
         var azure = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Margin = new(0) };
         azure.ColumnStyles.Add(new(SizeType.Absolute, LabelWidth)); azure.ColumnStyles.Add(new(SizeType.Percent, 100));
-        ARow(azure, "Container URL", _azureUrl);
-        ARow(azure, "SAS token", _sas);
+        AddRow(azure, "Container URL", _azureUrl);
+        AddRow(azure, "SAS token", _sas);
         _azurePanel.Controls.Add(azure);
 
         _bucket = new() { Width = 260 };
@@ -183,10 +183,10 @@ internal sealed class WatchDialog : Form
         _serviceUrl = new() { Width = 420, PlaceholderText = "only for S3-compatible storage (MinIO, Wasabi ...)" };
         var s3 = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Margin = new(0) };
         s3.ColumnStyles.Add(new(SizeType.Absolute, LabelWidth)); s3.ColumnStyles.Add(new(SizeType.Percent, 100));
-        ARow(s3, "Bucket", Group([_bucket, new Label { Text = "Region", AutoSize = true, Margin = new(10, 6, 4, 0) }, _region]));
-        ARow(s3, "Access key id", _keyId);
-        ARow(s3, "Secret access key", _secretKey);
-        ARow(s3, "Service URL", _serviceUrl);
+        AddRow(s3, "Bucket", Group([_bucket, new Label { Text = "Region", AutoSize = true, Margin = new(10, 6, 4, 0) }, _region]));
+        AddRow(s3, "Access key id", _keyId);
+        AddRow(s3, "Secret access key", _secretKey);
+        AddRow(s3, "Service URL", _serviceUrl);
         _s3Panel.Controls.Add(s3);
 
         Wide(_azurePanel); Wide(_s3Panel);
@@ -210,11 +210,11 @@ internal sealed class WatchDialog : Form
             // The key file's contents, not its path, become the SFTP secret.
             if (dialog.ShowDialog(this) == DialogResult.OK) _sftpSecret.Text = File.ReadAllText(dialog.FileName);
         };
-        ARow(sftp, "Server", Group([_sftpHost, new Label { Text = "Port", AutoSize = true, Margin = new(10, 6, 4, 0) }, _sftpPort]));
-        ARow(sftp, "User name", _sftpUser);
-        ARow(sftp, "Password / key", Group([_sftpSecret, loadKey]));
-        ARow(sftp, "Key passphrase", _sftpPassphrase);
-        ARow(sftp, "Server key", Group([checkKey, _sftpKeyInfo]));
+        AddRow(sftp, "Server", Group([_sftpHost, new Label { Text = "Port", AutoSize = true, Margin = new(10, 6, 4, 0) }, _sftpPort]));
+        AddRow(sftp, "User name", _sftpUser);
+        AddRow(sftp, "Password / key", Group([_sftpSecret, loadKey]));
+        AddRow(sftp, "Key passphrase", _sftpPassphrase);
+        AddRow(sftp, "Server key", Group([checkKey, _sftpKeyInfo]));
         _sftpPanel.Controls.Add(sftp);
 
         // --- WebDAV ---------------------------------------------------------
@@ -223,9 +223,9 @@ internal sealed class WatchDialog : Form
         _davUrl = new() { Width = 420, PlaceholderText = "https://cloud.example.com/remote.php/dav/files/jo" };
         _davUser = new() { Width = 200 };
         _davPassword = new() { Width = 260, UseSystemPasswordChar = true };
-        ARow(dav, "WebDAV address", _davUrl);
-        ARow(dav, "User name", _davUser);
-        ARow(dav, "Password", _davPassword);
+        AddRow(dav, "WebDAV address", _davUrl);
+        AddRow(dav, "User name", _davUser);
+        AddRow(dav, "Password", _davPassword);
         _davPanel.Controls.Add(dav);
 
         // --- OneDrive / Google Drive -----------------------------------------
@@ -235,19 +235,19 @@ internal sealed class WatchDialog : Form
         _cloudLibrary = new() { Width = 260, PlaceholderText = "Documents  (empty = the site's default library)" };
         _siteRows = new() { ColumnCount = 2, AutoSize = true, Margin = new(0) };
         _siteRows.ColumnStyles.Add(new(SizeType.Absolute, LabelWidth)); _siteRows.ColumnStyles.Add(new(SizeType.Percent, 100));
-        ARow(_siteRows, "SharePoint site", _cloudSite);
-        ARow(_siteRows, "Library", _cloudLibrary);
+        AddRow(_siteRows, "SharePoint site", _cloudSite);
+        AddRow(_siteRows, "Library", _cloudLibrary);
         // A full-width row spanning both columns (a nested row needs it too,
         // or it lands in the label column).
         cloud.Controls.Add(_siteRows); cloud.SetColumnSpan(_siteRows, 2);
         _connectInfo = new() { AutoSize = true, MaximumSize = new(560, 0) };
         var connect = new Button { Text = "Connect...", AutoSize = true };
         connect.Click += async (_, _) => await ConnectAsync(connect);
-        ARow(cloud, "Account", Group([connect, _connectInfo]));
+        AddRow(cloud, "Account", Group([connect, _connectInfo]));
         // The sign-in link (shown while waiting): select + copy it.
         _connectLink = new() { Width = 420, ReadOnly = true, Visible = false };
         // The empty label keeps the link in the value column.
-        ARow(cloud, "", _connectLink);
+        AddRow(cloud, "", _connectLink);
         _cloudPanel.Controls.Add(cloud);
 
         Wide(_sftpPanel); Wide(_davPanel); Wide(_cloudPanel);
@@ -337,8 +337,7 @@ internal sealed class WatchDialog : Form
         Controls.Add(buttons);
 
         _source.SelectedIndexChanged += (_, _) => UpdateSourceUi();
-        // Only index 2 (Move) uses the move prefix.
-        _after.SelectedIndexChanged += (_, _) => _movePrefix.Enabled = _after.SelectedIndex == 2;
+        _after.SelectedIndexChanged += (_, _) => _movePrefix.Enabled = _after.SelectedIndex == (int)SourceAction.MoveToPrefix;
         _procOn.CheckedChanged += (_, _) => UpdateProcessEnabled();
         _procKind.SelectedIndexChanged += (_, _) => UpdateProcessEnabled();
         Populate(existing);
@@ -382,7 +381,7 @@ internal sealed class WatchDialog : Form
         _subfolders.Checked = w.KeepSubfolders;
         _startFrom.SelectedIndex = w.StartFrom == StartFrom.Now ? 0 : 1;
         // The index equals the enum value. The items in _after must stay in the order Leave,
-        // Delete, Move; the literal index 2 used elsewhere means Move.
+        // Delete, Move.
         _after.SelectedIndex = (int)w.AfterDownload;
         _movePrefix.Text = w.MoveToPrefix;
 
@@ -440,7 +439,7 @@ internal sealed class WatchDialog : Form
         // choice is not restored.
         if (readOnly) _after.SelectedIndex = 0;
         _after.Enabled = !readOnly;
-        _movePrefix.Enabled = !readOnly && _after.SelectedIndex == 2;
+        _movePrefix.Enabled = !readOnly && _after.SelectedIndex == (int)SourceAction.MoveToPrefix;
 
         if (SourceKinds.IsOAuth(Kind))
         {
@@ -510,7 +509,7 @@ internal sealed class WatchDialog : Form
         try
         {
             using var http = new HttpClient();
-            // OpenUrl must DELIVER the link and return WITHOUT blocking: this
+            // The showUrl callback must DELIVER the link and return WITHOUT blocking: this
             // runs for the whole 5-minute sign-in. The link is selectable for copying.
             var tokens = await OAuthFlow.AuthorizeAsync(
                 provider,
@@ -552,8 +551,7 @@ internal sealed class WatchDialog : Form
     {
         // Both checks are needed: a disabled checkbox can still be Checked from the saved watch.
         var on = _procOn.Checked && _procOn.Enabled;
-        var webhook = _procKind.SelectedIndex == 1;
-        // Index 1 of _procKind is the webhook.
+        var webhook = _procKind.SelectedIndex == (int)ProcessKind.Webhook;
         _procKind.Enabled = _mode.Enabled = _timeout.Enabled = _wait.Enabled = on;
         _command.Enabled = _args.Enabled = _workDir.Enabled = on && !webhook;
         _webhook.Enabled = on && webhook;
@@ -598,8 +596,7 @@ internal sealed class WatchDialog : Form
 
     private bool Collect()
     {
-        // The empty return value is not used. Every call is followed by return false.
-        string Problem(string text) { MessageBox.Show(this, text, "BucketWatch", MessageBoxButtons.OK, MessageBoxIcon.Warning); return ""; }
+        void Problem(string text) => MessageBox.Show(this, text, "BucketWatch", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         if (_name.Text.Trim().Length == 0) { Problem("Give the watch a name."); return false; }
         // The download folder is required for EVERY source.
         if (_target.Text.Trim().Length == 0) { Problem("Choose \"Save files to (folder on this PC)\": the folder the downloaded files go into."); return false; }
@@ -614,10 +611,10 @@ internal sealed class WatchDialog : Form
                 var rawContainer = _azureUrl.Text.Trim();
                 // The two parts are written back into the text boxes, so the URL check below and
                 // TypedSecret both see the split values.
-                if (rawContainer.Contains('?') && AzureBlobSource.TrySplitSasUrl(rawContainer, out var removedContainer, out var removedToken))
+                if (rawContainer.Contains('?') && AzureBlobSource.TrySplitSasUrl(rawContainer, out var containerUrl, out var sasToken))
                 {
-                    _azureUrl.Text = removedContainer;
-                    _sas.Text = removedToken;
+                    _azureUrl.Text = containerUrl;
+                    _sas.Text = sasToken;
                 }
                 // Both https and http are accepted for the container URL.
                 if (!Uri.TryCreate(_azureUrl.Text.Trim(), UriKind.Absolute, out var azureUri) || azureUri.Scheme is not ("https" or "http"))
@@ -672,9 +669,9 @@ internal sealed class WatchDialog : Form
             return false;
         }
         // OAuth sources are exempt because AfterDownload is forced to Leave for them below.
-        if (_after.SelectedIndex == 2 && !SourceKinds.IsOAuth(kind) && _movePrefix.Text.Trim().Length == 0)
+        if (_after.SelectedIndex == (int)SourceAction.MoveToPrefix && !SourceKinds.IsOAuth(kind) && _movePrefix.Text.Trim().Length == 0)
         { Problem("Enter the prefix the files are moved to (for example done/)."); return false; }
-        if (_procOn.Checked && _procKind.SelectedIndex == 0 && _command.Text.Trim().Length == 0)
+        if (_procOn.Checked && _procKind.SelectedIndex == (int)ProcessKind.Program && _command.Text.Trim().Length == 0)
         { Problem("Choose the program or script to run."); return false; }
 
         // When editing, _w is the caller's own WatchConfig, so these assignments change it in
@@ -709,7 +706,7 @@ internal sealed class WatchDialog : Form
         AccessKeyId = kind == SourceKind.AmazonS3 && _keyId.Text.Trim() is { Length: > 0 } id ? id : null;
         // The passphrase is not trimmed, so leading or trailing spaces stay part of it.
         Passphrase = kind == SourceKind.Sftp && _sftpPassphrase.Text.Length > 0 ? _sftpPassphrase.Text : null;
-        WebhookUrl = _webhook.Text.Trim() is { Length: > 0 } w ? w : null;
+        WebhookUrl = _webhook.Text.Trim() is { Length: > 0 } url ? url : null;
 
         return true;
     }
@@ -726,10 +723,10 @@ internal sealed class WatchDialog : Form
         var typed = TypedSecret();
         // The SAS URL is split from the raw text box. Unlike Collect, the text boxes are left as
         // typed.
-        if (kind == SourceKind.AzureBlob && c.AzureContainerUrl.Contains('?') && AzureBlobSource.TrySplitSasUrl(_azureUrl.Text.Trim(), out var removedContainer, out var removedToken))
+        if (kind == SourceKind.AzureBlob && c.AzureContainerUrl.Contains('?') && AzureBlobSource.TrySplitSasUrl(_azureUrl.Text.Trim(), out var containerUrl, out var sasToken))
         {
-            c.AzureContainerUrl = removedContainer;
-            typed = removedToken;
+            c.AzureContainerUrl = containerUrl;
+            typed = sasToken;
         }
         // Falls back to the saved secret, except for OAuth sources and WebDAV without a user name,
         // which need none.
@@ -791,10 +788,10 @@ internal sealed class WatchDialog : Form
     /// <summary>
     /// Same two-cell rule as Row, for the nested per-source tables.
     /// </summary>
-    internal static void ARow(TableLayoutPanel t, string label, Control c)
+    internal static void AddRow(TableLayoutPanel table, string label, Control c)
     {
-        t.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new(0, 6, 6, 6) });
+        table.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new(0, 6, 6, 6) });
         c.Margin = new(0, 3, 0, 3);
-        t.Controls.Add(c);
+        table.Controls.Add(c);
     }
 }

@@ -1,6 +1,6 @@
 namespace BucketWatch.Core.OAuth;
 
-/// <summary>The stored proof of one SSO sign-in, one per storage kind.</summary>
+/// <summary>The stored proof of one OAuth sign-in, one per watch.</summary>
 public sealed class OAuthGrant
 {
     /// <summary><see cref="OAuthProviders.Microsoft"/>, <see cref="OAuthProviders.Google"/>

@@ -122,15 +122,15 @@ public sealed class OneDriveSource : IObjectSource, IDisposable
                         itemKey, depth + 1, into, ct).ConfigureAwait(false);
                     continue;
                 }
-                if (!item.TryGetProperty("file", out var file)) continue;
+                if (!item.TryGetProperty("file", out _)) continue;
 
                 // A missing or non-integer size becomes 0.
                 var size = item.TryGetProperty("size", out var sz) && sz.TryGetInt64(out var n)
                     ? n : 0L;
                 // cTag is preferred as the version fingerprint; eTag is the fallback.
-                var version = item.TryGetProperty("cTag", out var ct_) ? ct_.GetString() : null;
+                var version = item.TryGetProperty("cTag", out var ctag) ? ctag.GetString() : null;
                 if (version is not { Length: > 0 })
-                    version = item.TryGetProperty("eTag", out var et) ? et.GetString() : null;
+                    version = item.TryGetProperty("eTag", out var etag) ? etag.GetString() : null;
                 // With neither tag present, the version is the empty string.
                 version ??= "";
                 // A missing or unparsable date becomes DateTime.MinValue.
