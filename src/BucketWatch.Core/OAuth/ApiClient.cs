@@ -11,7 +11,7 @@ public sealed class ApiClient : IDisposable
     private const int MaxWaits = 4;
     private readonly HttpClient _http;
     private readonly OAuthTokenProvider _tokens;
-    private readonly string _provider;
+    private readonly string _providerName;
     private readonly Func<TimeSpan, CancellationToken, Task> _delay;
 
     public ApiClient(HttpClient http, OAuthTokenProvider tokens, string providerName,
@@ -19,7 +19,7 @@ public sealed class ApiClient : IDisposable
     {
         _http = http;
         _tokens = tokens;
-        _provider = providerName;
+        _providerName = providerName;
         _delay = delay ?? ((t, ct) => Task.Delay(t, ct));
     }
 
@@ -64,8 +64,8 @@ public sealed class ApiClient : IDisposable
     {
         var detail = body.Length > 200 ? body[..200] : body;
         if (status == HttpStatusCode.Unauthorized)
-            return new SourceAuthException($"{_provider} refused the sign-in ({(int)status}). Open BucketWatch as administrator, edit the watch and press Connect again.");
-        return new IOException($"{_provider} answered {(int)status} {status}: {detail}".TrimEnd(' ', ':'));
+            return new SourceAuthException($"{_providerName} refused the sign-in ({(int)status}). Open BucketWatch as administrator, edit the watch and press Connect again.");
+        return new IOException($"{_providerName} answered {(int)status} {status}: {detail}".TrimEnd(' ', ':'));
     }
 
     public void Dispose() => _http.Dispose();

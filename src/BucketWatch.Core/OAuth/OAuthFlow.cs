@@ -145,11 +145,11 @@ public static class OAuthFlow
             catch (IOException) { continue; }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { continue; }
 
-            string[] first = sb.ToString().Split("\r\n")[0].Split(' ');
+            string[] requestLine = sb.ToString().Split("\r\n")[0].Split(' ');
             var query = new Dictionary<string, string>(StringComparer.Ordinal);
-            if (first.Length >= 2 && first[0] == "GET" && first[1].Contains('?'))
+            if (requestLine.Length >= 2 && requestLine[0] == "GET" && requestLine[1].Contains('?'))
             {
-                string qs = first[1][(first[1].IndexOf('?') + 1)..];
+                string qs = requestLine[1][(requestLine[1].IndexOf('?') + 1)..];
                 foreach (string pair in qs.Split('&', StringSplitOptions.RemoveEmptyEntries))
                 {
                     int eq = pair.IndexOf('=');

@@ -41,7 +41,7 @@ public sealed class DropboxSource : IObjectSource, IDisposable
         string folder = prefix.Trim('/');
         // Every page is collected before anything is yielded. A failure on any page therefore
         // throws before the caller sees a single object.
-        var refs = new List<RemoteObject>();
+        var found = new List<RemoteObject>();
         string? cursor = null;
         do
         {
@@ -74,7 +74,7 @@ public sealed class DropboxSource : IObjectSource, IDisposable
                 // "/photos/a.jpg" give "Photos/a.jpg".
                 if (folder.Length > 0 && rel.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
                     rel = folder + rel.Substring(folder.Length);
-                refs.Add(new RemoteObject(rel, size,
+                found.Add(new RemoteObject(rel, size,
                     e.TryGetProperty("rev", out var r) ? r.GetString() ?? "" : "", mod)
                 {
                     Id = e.TryGetProperty("id", out var id) ? id.GetString() : null
@@ -85,7 +85,7 @@ public sealed class DropboxSource : IObjectSource, IDisposable
             cursor = root.GetProperty("has_more").GetBoolean() ? root.GetProperty("cursor").GetString() : null;
         } while (cursor != null);
 
-        foreach (RemoteObject obj in refs)
+        foreach (RemoteObject obj in found)
         {
             yield return obj;
         }

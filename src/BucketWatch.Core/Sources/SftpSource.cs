@@ -164,35 +164,35 @@ internal sealed class SshSftpSession : ISftpSession
     private readonly SftpClient _client;
     private SshSftpSession(SftpClient c) => _client = c;
 
-    public static ISftpSession Open(SftpConnectionInfo i)
+    public static ISftpSession Open(SftpConnectionInfo info)
     {
         // No pin means no connection at all, so no session is ever opened to an unconfirmed
         // server.
-        if (string.IsNullOrWhiteSpace(i.HostKeyPin))
+        if (string.IsNullOrWhiteSpace(info.HostKeyPin))
             throw new SourceAuthException(
                 "The server's host key has not been confirmed yet. Open BucketWatch as administrator, " +
                 "edit the watch and press 'Check the server key'.", null);
         var methods = new List<AuthenticationMethod>();
         // Text that looks like a PEM key is used as a private key; anything else is treated as a
         // password.
-        if (i.Secret.TrimStart().StartsWith("-----BEGIN", StringComparison.Ordinal))
+        if (info.Secret.TrimStart().StartsWith("-----BEGIN", StringComparison.Ordinal))
         {
-            using var ms = new MemoryStream(Encoding.UTF8.GetBytes(i.Secret));
+            using var ms = new MemoryStream(Encoding.UTF8.GetBytes(info.Secret));
             PrivateKeyFile key;
-            try { key = string.IsNullOrEmpty(i.Passphrase) ? new PrivateKeyFile(ms) : new PrivateKeyFile(ms, i.Passphrase); }
+            try { key = string.IsNullOrEmpty(info.Passphrase) ? new PrivateKeyFile(ms) : new PrivateKeyFile(ms, info.Passphrase); }
             catch (Exception ex) when (ex is SshException or InvalidOperationException or ArgumentException)
             { throw new SourceAuthException("The private key could not be read (wrong passphrase or an unsupported key format). Save the key again.", ex); }
-            methods.Add(new PrivateKeyAuthenticationMethod(i.User, key));
+            methods.Add(new PrivateKeyAuthenticationMethod(info.User, key));
         }
         else
         {
             // Some servers only answer password logins via keyboard-interactive, so both are offered.
-            methods.Add(new PasswordAuthenticationMethod(i.User, i.Secret));
-            var kb = new KeyboardInteractiveAuthenticationMethod(i.User);
-            kb.AuthenticationPrompt += (_, e) => { foreach (var p in e.Prompts) p.Response = i.Secret; };
+            methods.Add(new PasswordAuthenticationMethod(info.User, info.Secret));
+            var kb = new KeyboardInteractiveAuthenticationMethod(info.User);
+            kb.AuthenticationPrompt += (_, e) => { foreach (var p in e.Prompts) p.Response = info.Secret; };
             methods.Add(kb);
         }
-        var client = new SftpClient(new ConnectionInfo(i.Host, i.Port, i.User, methods.ToArray())
+        var client = new SftpClient(new ConnectionInfo(info.Host, info.Port, info.User, methods.ToArray())
             { Timeout = TimeSpan.FromSeconds(30) });
         // Connecting may take up to 30 seconds, and each later operation up to 5 minutes.
         client.OperationTimeout = TimeSpan.FromMinutes(5);
@@ -204,7 +204,7 @@ internal sealed class SshSftpSession : ISftpSession
             seen = SftpSource.Fingerprint(e.HostKey);
             // The comparison is ordinal, so the "SHA256:" prefix and the letter case must match
             // exactly. Only surrounding whitespace in the pin is ignored.
-            trusted = string.Equals(seen, i.HostKeyPin.Trim(), StringComparison.Ordinal);
+            trusted = string.Equals(seen, info.HostKeyPin.Trim(), StringComparison.Ordinal);
             e.CanTrust = trusted;                 // SSH.NET aborts the handshake when this is false
         };
         try { client.Connect(); }
