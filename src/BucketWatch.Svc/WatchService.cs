@@ -1,9 +1,6 @@
-using BucketWatch.Core.Config;
 using BucketWatch.Core.Engine;
 using BucketWatch.Core.Licensing;
 using BucketWatch.Core.Logging;
-using BucketWatch.Core.Sources;
-using BucketWatch.Core.Processes;
 using Microsoft.Extensions.Hosting;
 using Serilog;
 

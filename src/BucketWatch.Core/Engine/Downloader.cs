@@ -51,7 +51,7 @@ public static class Downloader
                 }
                 if (download.Length is { } expected && expected != length)
                     throw new IOException($"The download ended after {length:N0} of {expected:N0} bytes.");
-                if (download.ExpectedMd5 is { } sum && !sum.SequenceEqual(md5.Hash!))
+                if (download.ExpectedMd5 is { } sum && !sum.SequenceEqual(md5.Hash))
                     throw new IOException("The downloaded bytes do not match the MD5 checksum the source gave.");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);

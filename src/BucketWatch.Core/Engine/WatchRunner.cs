@@ -174,8 +174,8 @@ public sealed class WatchRunner
                 Watch = _w.Name,
                 Title = authProblem ? $"Watch '{_w.Name}' needs your attention" : $"Watch '{_w.Name}' cannot read its {noun}",
                 Body = authProblem
-                    ? State.LastError!.TrimEnd('.', ' ') + ". Nothing is being downloaded until this is fixed."
-                    : $"{State.PollFailures} checks in a row failed. Last error: {State.LastError!.TrimEnd('.', ' ')}. "
+                    ? State.LastError.TrimEnd('.', ' ') + ". Nothing is being downloaded until this is fixed."
+                    : $"{State.PollFailures} checks in a row failed. Last error: {State.LastError.TrimEnd('.', ' ')}. "
                       + "Nothing is being downloaded until this works again.",
                 TimeUtc = now,
             }, ct).ConfigureAwait(false);
@@ -399,7 +399,7 @@ public sealed class WatchRunner
                 {
                     Key = "proc:" + _w.Id + ":" + key,
                     Watch = _w.Name,
-                    Title = $"The program worked for '{Path.GetFileName(e.LocalPath!)}' after earlier failures",
+                    Title = $"The program worked for '{Path.GetFileName(e.LocalPath)}' after earlier failures",
                     Body = key,
                     Resolved = true,
                     TimeUtc = _now(),
@@ -423,7 +423,7 @@ public sealed class WatchRunner
                 {
                     Key = "proc:" + _w.Id + ":" + key,
                     Watch = _w.Name,
-                    Title = $"The program failed for '{Path.GetFileName(e.LocalPath!)}'",
+                    Title = $"The program failed for '{Path.GetFileName(e.LocalPath)}'",
                     Body = $"{key}: {error} The file stays in {_w.TargetFolder} and the program is tried again (attempt {e.Attempts}).",
                     TimeUtc = _now(),
                 }, ct).ConfigureAwait(false);

@@ -127,7 +127,7 @@ public sealed class ProcessRunner : IProcessRunner
         try
         {
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
-            using var resp = await SharedHttp.PostAsync(url!.Trim(), content, limit.Token).ConfigureAwait(false);
+            using var resp = await SharedHttp.PostAsync(url.Trim(), content, limit.Token).ConfigureAwait(false);
             var text = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             text = text.Length > MaxOutput ? text[..MaxOutput] : text.Trim();
             var code = (int)resp.StatusCode;

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Encodings.Web;

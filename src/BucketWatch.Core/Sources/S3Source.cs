@@ -25,7 +25,7 @@ public sealed class S3Source : IObjectSource, IDisposable
         var config = new AmazonS3Config();
         if (!string.IsNullOrWhiteSpace(serviceUrl))
         {
-            config.ServiceURL = serviceUrl!.Trim();
+            config.ServiceURL = serviceUrl.Trim();
             config.ForcePathStyle = true;                 // MinIO / R2 / Backblaze
             config.AuthenticationRegion = string.IsNullOrWhiteSpace(region) ? "us-east-1" : region.Trim();
         }
