@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using BucketWatch.Core;
 using BucketWatch.Core.Config;
@@ -195,7 +196,7 @@ internal sealed class WatchDialog : Form
         var sftp = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Margin = new(0) };
         sftp.ColumnStyles.Add(new(SizeType.Absolute, LabelWidth)); sftp.ColumnStyles.Add(new(SizeType.Percent, 100));
         _sftpHost = new() { Width = 260, PlaceholderText = "sftp.example.com" };
-        _sftpPort = new() { Minimum = 1, Maximum = 65535, Value = 22, Width = 70 };
+        _sftpPort = new() { Minimum = 1, Maximum = IPEndPoint.MaxPort, Value = 22, Width = 70 };
         _sftpUser = new() { Width = 200 };
         _sftpSecret = new() { Width = 420, UseSystemPasswordChar = true, PlaceholderText = "password, or a private key (load the key file)" };
         _sftpPassphrase = new() { Width = 260, UseSystemPasswordChar = true, PlaceholderText = "only if the private key has one" };
@@ -356,7 +357,7 @@ internal sealed class WatchDialog : Form
         _sftpHost.Text = w.SftpHost;
         // NumericUpDown.Value throws when it is given a number outside Minimum..Maximum, so saved
         // values are clamped first. For example, a stored port of 0 shows as 1.
-        _sftpPort.Value = Math.Clamp(w.SftpPort, 1, 65535);
+        _sftpPort.Value = Math.Clamp(w.SftpPort, 1, IPEndPoint.MaxPort);
         _sftpUser.Text = w.SftpUser;
         _hostKey = w.SftpHostKey;
         _davUrl.Text = w.WebDavUrl;
@@ -379,7 +380,7 @@ internal sealed class WatchDialog : Form
         // back, as 15.
         _poll.Value = Math.Clamp(w.PollSeconds, 15, 86400);
         _subfolders.Checked = w.KeepSubfolders;
-        _startFrom.SelectedIndex = w.StartFrom == StartFrom.Now ? 0 : 1;
+        _startFrom.SelectedIndex = w.StartFrom == StartFrom.Now ? (int)StartFrom.Now : (int)StartFrom.EverythingAlready;
         // The index equals the enum value. The items in _after must stay in the order Leave,
         // Delete, Move.
         _after.SelectedIndex = (int)w.AfterDownload;
@@ -437,7 +438,7 @@ internal sealed class WatchDialog : Form
         var readOnly = SourceKinds.IsOAuth(Kind);
         // Switching away from an OAuth source afterwards leaves the combo on Leave. The earlier
         // choice is not restored.
-        if (readOnly) _after.SelectedIndex = 0;
+        if (readOnly) _after.SelectedIndex = (int)SourceAction.Leave;
         _after.Enabled = !readOnly;
         _movePrefix.Enabled = !readOnly && _after.SelectedIndex == (int)SourceAction.MoveToPrefix;
 
@@ -682,7 +683,7 @@ internal sealed class WatchDialog : Form
         _w.TargetFolder = _target.Text.Trim();
         _w.PollSeconds = (int)_poll.Value;
         _w.KeepSubfolders = _subfolders.Checked;
-        _w.StartFrom = _startFrom.SelectedIndex == 0 ? StartFrom.Now : StartFrom.EverythingAlready;
+        _w.StartFrom = _startFrom.SelectedIndex == (int)StartFrom.Now ? StartFrom.Now : StartFrom.EverythingAlready;
         // OAuth sources always save Leave, whatever the combo shows.
         _w.AfterDownload = SourceKinds.IsOAuth(kind) ? SourceAction.Leave : (SourceAction)_after.SelectedIndex;
         _w.MoveToPrefix = _movePrefix.Text.Trim();

@@ -554,7 +554,7 @@ public sealed class WatchRunner
     {
         var msg = ex.Message;
         var denied = ex is Amazon.Runtime.AmazonServiceException { StatusCode: System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden }
-            || ex is Azure.RequestFailedException { Status: 401 or 403 }
+            || ex is Azure.RequestFailedException { Status: (int)System.Net.HttpStatusCode.Unauthorized or (int)System.Net.HttpStatusCode.Forbidden }
             || msg.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase)
             || msg.Contains("Access Denied", StringComparison.OrdinalIgnoreCase)
             || msg.Contains("403")

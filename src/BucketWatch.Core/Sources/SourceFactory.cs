@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using BucketWatch.Core.Config;
@@ -78,7 +79,7 @@ namespace BucketWatch.Core.Sources
                     string host = w.SftpHost.Trim();
                     // A port outside 1 to 65535, including an unset 0, falls back to 22. So 0 or
                     // 70000 both give 22, while 2222 stays.
-                    int port = w.SftpPort > 0 && w.SftpPort < 65536 ? w.SftpPort : 22;
+                    int port = w.SftpPort > 0 && w.SftpPort <= IPEndPoint.MaxPort ? w.SftpPort : 22;
                     return new SftpSource(new SftpConnectionInfo(
                         host, port, w.SftpUser.Trim(), w.SftpHostKey, secret, s.Passphrase));
 
